@@ -44,7 +44,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             Device = joy;
             // StickCount is nonzero only for Fallback devices. For any other device Sticks stays
             // null, and SetElementValue rejects every stickIndex, including for buttons.
-            StickCount = joy.DeviceType == ToggleState.Fallback ? ((FallbackJoystickFactory)joy).StickCount : 0;
+            StickCount = joy.DeviceType == ToggleState.Hid ? ((FallbackJoystickFactory)joy).StickCount : 0;
             this.AxisCount = joy.TotalStickButtonCount;
             this.HatCount = joy.TotalStickAxisCount;
             this.ButtonCount = joy.ButtonCount;
@@ -60,7 +60,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             // and 2 hats give 12 + 16 = 28.
             this.StateSize = ((this.ButtonCount) + (this.HatCount * 8));
 
-            if (StickCount > 0 && joy.DeviceType == ToggleState.Fallback) {
+            if (StickCount > 0 && joy.DeviceType == ToggleState.Hid) {
                 this.Sticks = new StickData[StickCount];
                 for (int i = 0; i < StickCount; i++) {
                     this.Sticks[i] = new StickData(((FallbackJoystickFactory)joy).GetStick(i));
@@ -245,7 +245,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
         AddLine("Serial Number", entry.Device.SerialNumber);
 
         this.text += "\n";
-        if (entry.Device.DeviceType == ToggleState.Fallback) AddLine("Stick Count", ((FallbackJoystickFactory)entry.Device).StickCount);
+        if (entry.Device.DeviceType == ToggleState.Hid) AddLine("Stick Count", ((FallbackJoystickFactory)entry.Device).StickCount);
         AddLine("Axis Count", entry.Device.TotalStickButtonCount);
         AddLine("Button Count", entry.Device.ButtonCount);
         AddLine("Hat Count", entry.Device.TotalStickAxisCount);
@@ -253,7 +253,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
         this.text += "\n";
         // Fallback devices show the values cached from element callbacks. HID devices are read
         // directly from the device every frame.
-        if (entry.Device.DeviceType == ToggleState.Fallback) {
+        if (entry.Device.DeviceType == ToggleState.Hid) {
             int stickCount = ((FallbackJoystickFactory)entry.Device).StickCount;
             for (int stickIndex = 0; stickIndex < stickCount; stickIndex++) {
                 JoystickEntry.StickData stick = entry.Sticks[stickIndex];
@@ -265,7 +265,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
                 label = stickLabel + " Hat ";
                 for (int hatIndex = 0; hatIndex < stick.HatCount; hatIndex++) AddLine(label + hatIndex, stick.Hats[hatIndex]);
             }
-        } else if (entry.Device.DeviceType == ToggleState.Hid) {
+        } else if (entry.Device.DeviceType == ToggleState.Native) {
             HidJoystickFactory hidDevice = (HidJoystickFactory)entry.Device;
             for (int axisIndex = 0; axisIndex < entry.Device.TotalStickButtonCount; axisIndex++) {
                 AddLine(" Axis " + axisIndex + ":", hidDevice.GetAxisValue(axisIndex) + " (" + hidDevice.GetAxisRawValue(axisIndex) + ")");

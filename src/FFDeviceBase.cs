@@ -10,10 +10,10 @@ internal abstract class FFDeviceBase : IDisposable, IPollableDevice
     private bool disposed;
     protected bool HasDevice { get { return deviceHandle != IntPtr.Zero; } }
     protected bool HasAuxHandle { get { return auxHandle != IntPtr.Zero; } }
-    public int ValueCount { get { return (int)caps.QOMKBEFDqoutrgnfomkCaLzjmuI; } }
+    public int ValueCount { get { return (int)caps.AxisCount; } }
     public FFDeviceBase(IntPtr deviceRef, DeviceCapabilities capabilities)
     {
-        deviceHandle = deviceRef; caps = capabilities; values = new float[(int)capabilities.QOMKBEFDqoutrgnfomkCaLzjmuI];
+        deviceHandle = deviceRef; caps = capabilities; values = new float[(int)capabilities.AxisCount];
     }
     public virtual void Update()
     {
@@ -28,7 +28,7 @@ internal abstract class FFDeviceBase : IDisposable, IPollableDevice
     {
         // The handle is zeroed even when the native call throws, so HasDevice becomes false
         // afterwards; exceptions are swallowed and return false.
-        try { try { return ForceFeedbackNative.FFReleaseDevice(deviceHandle) == FFResult.Success; } catch { } } finally { deviceHandle = IntPtr.Zero; }
+        try { try { return ForceFeedbackNative.FFReleaseDevice(deviceHandle) == FFResult.Ok; } catch { } } finally { deviceHandle = IntPtr.Zero; }
         return false;
     }
     public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }

@@ -86,8 +86,8 @@ int logElementIndex = 0;
 while(logElementIndex < topLevelLogElements.Count)
 {
 var currElement = topLevelLogElements[logElementIndex];
-uint usagePage = currElement.Usage.Page;
-uint usage = currElement.Usage.Id;
+uint usagePage = currElement.Usage.UsagePage;
+uint usage = currElement.Usage.UsageId;
 // Only top-level Generic Desktop collections with game pad, joystick or multi-axis usage count as
 // logical devices. If none match, the constructor throws.
 if((usagePage == UsagePageGenericDesktop) && ((usage == UsageGamePad) || (usage == UsageJoystick) || (usage == UsageMultiAxisController)))
@@ -110,8 +110,8 @@ int currLogElementIndex = 0;
 while(currLogElementIndex < elements.Count)
 {
 HidElement2 currReportElement = elements[currLogElementIndex];
-uint usagePage = currReportElement.Usage.Page;
-uint usage = currReportElement.Usage.Id;
+uint usagePage = currReportElement.Usage.UsagePage;
+uint usage = currReportElement.Usage.UsageId;
 List<HidElement2> children = currReportElement.Children;
 // An element with children is only recursed into and never classified itself. Leaf elements with
 // the Generic Desktop Pointer usage are skipped.
@@ -145,7 +145,7 @@ if(ForceFeedbackNative.FFDeviceGetForceFeedbackCapabilities(ffDeviceRef, out cap
 // force-feedback devices end with isError set and their device ref released.
 if(IOKitNative.IOObjectConformsTo(IoKitDevice.DeviceService, "Xbox360ControllerClass") || IOKitNative.IOObjectConformsTo(IoKitDevice.DeviceService, "Wireless360Controller"))
 {
-if(capabilities.MotorCount == 0)
+if(capabilities.AxisCount == 0)
 {
 Rewired.Logger.LogWarning("Detected a force-feedback capable XBox-compatible gamepad with an invalid motor count. Vibration will be disabled. Make you have installed the latest version of 360Controller driver.");
 }
@@ -317,8 +317,8 @@ output += "Button Count = " + ButtonCount + "\n";
 for(int i = 0; i < buttons.Count; i++)
 {
 output += "Button " + i + "\n";
-output += "    usagePage = " + buttons[i].Usage.Page + " (0x" + buttons[i].Usage.Page.ToString("x") + ")\n";
-output += "    usage = " + buttons[i].Usage.Id + " (0x" + buttons[i].Usage.Id.ToString("x") + ")\n";
+output += "    usagePage = " + buttons[i].Usage.UsagePage + " (0x" + buttons[i].Usage.UsagePage.ToString("x") + ")\n";
+output += "    usage = " + buttons[i].Usage.UsageId + " (0x" + buttons[i].Usage.UsageId.ToString("x") + ")\n";
 output += "    cookie = " + buttons[i].Cookie + "\n";
 }
 return output;

@@ -626,7 +626,7 @@ internal static class HidNativeApi {
         // BitConverter uses the machine byte order, which is the order CFNumberCreate reads the
         // native buffer in.
         System.Runtime.InteropServices.Marshal.Copy(System.BitConverter.GetBytes(value), 0, buffer, 4);
-        System.IntPtr number = CoreFoundationApi.CFNumberCreate(CoreFoundationApi.DefaultAllocator, 3, buffer);
+        System.IntPtr number = CoreFoundationApi.CFNumberCreate(CoreFoundationApi.kCFAllocatorDefault, 3, buffer);
         // CFNumberCreate copies the bytes into the new number, so the buffer can be freed before
         // the number is used.
         System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
@@ -650,7 +650,7 @@ internal static class HidNativeApi {
     {
         System.IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
         System.Runtime.InteropServices.Marshal.Copy(System.BitConverter.GetBytes(value), 0, buffer, 8);
-        System.IntPtr number = CoreFoundationApi.CFNumberCreate(CoreFoundationApi.DefaultAllocator, 4, buffer);
+        System.IntPtr number = CoreFoundationApi.CFNumberCreate(CoreFoundationApi.kCFAllocatorDefault, 4, buffer);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
         if (number == System.IntPtr.Zero) {
             return;

@@ -41,7 +41,7 @@ internal struct HidValue {
         if(element != IntPtr.Zero) {
             try {
                 // The cookie is cached at attach time, so Length stays valid after Release.
-                _cookie = (uint)HidNativeApi.IOHIDElementGetCookie(element);
+                _cookie = (uint)HidNativeApi.WrapElementCookie(element);
             } catch {
                 // ignored
             }

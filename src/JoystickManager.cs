@@ -235,6 +235,16 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
         }
     }
 
+    private List<IoKitHidDevice> GetDevicesByUsage(uint usagePage, uint usage, bool requireLocation) {
+        // Matches every HID device service; AddDevice keeps the collections with this usage. The
+        // dictionary is consumed by IOServiceGetMatchingServices.
+        IntPtr matchingDictionary = IOKitNative.IOServiceMatching("IOHIDDevice");
+        if (matchingDictionary == IntPtr.Zero) {
+            return new List<IoKitHidDevice>();
+        }
+        return GetMatchingDevices(matchingDictionary, usagePage, usage, requireLocation);
+    }
+
     private List<IoKitHidDevice> GetMatchingDevices(IntPtr matchingDictionary, uint usagePage, uint usage, bool requireLocation) {
         uint iterator = 0u;
         List<IoKitHidDevice> devices = new List<IoKitHidDevice>();
@@ -294,7 +304,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
             List<IoKitHidDevice> logicalDevices = new List<IoKitHidDevice>();
             for (int i = 0; i < device.ElementCount; i++) {
                 HidElement2 element = device.Elements[i];
-                if (element.Usage.Page != usagePage || element.Usage.Id != usage) {
+                if (element.Usage.UsagePage != usagePage || element.Usage.UsageId != usage) {
                     continue;
                 }
                 IoKitHidDevice logicalDevice = IoKitHidDevice.Create(service, i);

@@ -24,48 +24,48 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
         if (index < 0) return;
         // Indexes past the motor count, or calls made while the device flag is false, are ignored
         // without error.
-        if ((index >= PoUTJqFWiEptFioUNXYpfYGyNGw) || !HPudZphVBPYvuLjrcyPADxnSxavE) return;
+        if ((index >= ValueCount) || !HasDevice) return;
         // The other motors are cleared before this one is written, so the new strength survives
         // the clear.
-        if (stopOtherMotors) Array.Clear(OWkeBsFXbOplgfqKYTojIcMnwfq, 0, OWkeBsFXbOplgfqKYTojIcMnwfq.Length);
-        OWkeBsFXbOplgfqKYTojIcMnwfq[index] = MathTools.Clamp01(strength);
+        if (stopOtherMotors) Array.Clear(values, 0, values.Length);
+        values[index] = MathTools.Clamp01(strength);
         // Marks the device as changed; the effect itself is only rebuilt when the commit runs
         // ApplyVibration.
-        ZaaJBCelDyakKFKbFnPxdspCVDMm = true;
+        dirty = true;
     }
 
     public void StopVibration() {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE) return;
-        if (PoUTJqFWiEptFioUNXYpfYGyNGw == 0) return;
+        if (!HasDevice) return;
+        if (ValueCount == 0) return;
         // Clearing the stored strengths keeps a later commit from restarting the old vibration.
-        Array.Clear(OWkeBsFXbOplgfqKYTojIcMnwfq, 0, OWkeBsFXbOplgfqKYTojIcMnwfq.Length);
+        Array.Clear(values, 0, values.Length);
         StopEffect();
         ReleaseEffect();
     }
     
     private void ApplyVibration() {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE) return;
-        if (PoUTJqFWiEptFioUNXYpfYGyNGw == 0) return;
+        if (!HasDevice) return;
+        if (ValueCount == 0) return;
         // Any running effect is released first, so each commit replaces the effect instead of
         // stacking a new one beside it.
         ReleaseEffect();
         EffectParameters eff = new EffectParameters();
         EffectPayload periodic = new EffectPayload();
-        eff.xEnINPeAnCodijtbAaccNyGUbxQe = (uint)Marshal.SizeOf(eff);
+        eff.Size = (uint)Marshal.SizeOf(eff);
         // All bits set in this field of the effect parameters.
-        eff.kuoAxnaMrwppsocDSOarPPWKedm = 0xFFFFFFFF;
+        eff.Duration = 0xFFFFFFFF;
         // Only the first motor's strength sizes the effect; other motors' values are stored but
         // never read here. Strength 0.75 becomes 7500 on a 0..10000 scale, and the clamp keeps
         // float rounding inside that range.
-        periodic.bGGeTgaJkKvlHslZncxvCheHtccJ = MathTools.Clamp((int)(OWkeBsFXbOplgfqKYTojIcMnwfq[0] * 10000.0f), 0, 10000);
+        periodic.Magnitude = MathTools.Clamp((int)(values[0] * 10000.0f), 0, 10000);
         // The payload is pinned so the native call reads it at a fixed address; the handle is
         // freed in the finally block once the effect has been created or has failed.
         var dvcHandle = GCHandle.Alloc(periodic, GCHandleType.Pinned);
-        eff.zGBGTqcUhmkkxNOSLDUCMjURDob = dvcHandle.AddrOfPinnedObject();
+        eff.TypeSpecificParams = dvcHandle.AddrOfPinnedObject();
         try {
             // Both a nonzero result and a zero effect handle count as failure, and either one goes
             // through the catch that releases any partial effect.
-            if (ForceFeedbackNative.FFDeviceCreateEffect(isDLAvpzUGETPpqcgPylgrPVRLI, NativeConstants.ConstantUuid1, ref eff, ref LgRYAvNMPMafUQBCCnbYeVhQqft) != 0 || LgRYAvNMPMafUQBCCnbYeVhQqft == IntPtr.Zero) 
+            if (ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.ConstantUuid1, ref eff, ref auxHandle) != 0 || auxHandle == IntPtr.Zero) 
             {
                 throw new Exception();
             }
@@ -84,53 +84,53 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
     }
     
     private bool StartEffect(uint iterations, EffectStartFlags flags) {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE) return false;
-        if (!QxTsChrULUiydJvYgrJQPyLjpEp) return false;
+        if (!HasDevice) return false;
+        if (!HasAuxHandle) return false;
         try {
-            return ForceFeedbackNative.FFEffectStart(LgRYAvNMPMafUQBCCnbYeVhQqft, iterations, flags) == FFResult.yOrUotIFzwXCqhMLqFQhWmBbsoa;
+            return ForceFeedbackNative.FFEffectStart(auxHandle, iterations, flags) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool StopEffect() {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE || !QxTsChrULUiydJvYgrJQPyLjpEp) return false;
+        if (!HasDevice || !HasAuxHandle) return false;
         try {
-            return ForceFeedbackNative.FFEffectStop(LgRYAvNMPMafUQBCCnbYeVhQqft) == FFResult.yOrUotIFzwXCqhMLqFQhWmBbsoa;
+            return ForceFeedbackNative.FFEffectStop(auxHandle) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool UnloadEffect() {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE || !QxTsChrULUiydJvYgrJQPyLjpEp) return false;
+        if (!HasDevice || !HasAuxHandle) return false;
         try {
-            return ForceFeedbackNative.FFEffectUnload(LgRYAvNMPMafUQBCCnbYeVhQqft) == FFResult.yOrUotIFzwXCqhMLqFQhWmBbsoa;
+            return ForceFeedbackNative.FFEffectUnload(auxHandle) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool DownloadEffect() {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE || !QxTsChrULUiydJvYgrJQPyLjpEp) return false;
+        if (!HasDevice || !HasAuxHandle) return false;
         try {
-            return ForceFeedbackNative.FFEffectDownload(LgRYAvNMPMafUQBCCnbYeVhQqft) == FFResult.yOrUotIFzwXCqhMLqFQhWmBbsoa;
+            return ForceFeedbackNative.FFEffectDownload(auxHandle) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool ReleaseEffect() {
-        if (!HPudZphVBPYvuLjrcyPADxnSxavE || !QxTsChrULUiydJvYgrJQPyLjpEp) return false;
+        if (!HasDevice || !HasAuxHandle) return false;
         // The effect is unloaded before it is released, and the handle is zeroed in the finally
         // block even if the native call throws, so later calls see no effect.
         UnloadEffect();
         try {
-            return ForceFeedbackNative.FFDeviceReleaseEffect(isDLAvpzUGETPpqcgPylgrPVRLI, LgRYAvNMPMafUQBCCnbYeVhQqft) == FFResult.yOrUotIFzwXCqhMLqFQhWmBbsoa;
+            return ForceFeedbackNative.FFDeviceReleaseEffect(deviceHandle, auxHandle) == FFResult.Ok;
         }
         catch {}
         finally {
-            LgRYAvNMPMafUQBCCnbYeVhQqft = IntPtr.Zero;
+            auxHandle = IntPtr.Zero;
         }
         return false;
     }

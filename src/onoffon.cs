@@ -20,7 +20,9 @@ internal static class CoreFoundationInterop
 internal enum ToggleState
 {
 	Off,
-	On
+	On,
+	Hid,
+	Native
 }
 internal enum FFSendCommandFlags : uint
 {
@@ -310,7 +312,7 @@ internal enum HidElementFlags : uint
 internal delegate void ElementChangedCallback(JoystickElement joystick, int elementType, int stickIndex, int elementIndex, int value);
 internal interface IPollableDevice : IDisposable
 {
-	int DeviceId { get; }
+	int ValueCount { get; }
 
 	void Update();
 }

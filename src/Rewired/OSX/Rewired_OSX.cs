@@ -51,7 +51,7 @@ internal static class HidDeviceDescriptor {
 					dic.Add("Usage", usage);
 					// ElementRefPtr keeps the raw element pointer; it is only usable while the
 					// device's element objects stay alive.
-					dic.Add("ElementCookie", HidNativeApi.GetElementCookie(element).Value);
+					dic.Add("ElementCookie", HidNativeApi.WrapElementCookie(element).Value);
 					dic.Add("ElementRefPtr", element);
 					dic.Add("Name", CoreFoundationHelpers.ReadStringValue(HidNativeApi.IOHIDElementGetName(element)));
 					dic.Add("HasNullState", HidNativeApi.IOHIDElementHasNullState(element));
@@ -105,8 +105,8 @@ internal static class HidDeviceDescriptor {
 		// whole property read.
 		Int64 byteSize = (Int64)CoreFoundationApi.CFNumberGetByteSize(value);
 		Int64 number;
-		if(byteSize == sizeof(Int64)) number = CoreFoundationApi.GetInt64Value(value);
-		else if(byteSize == sizeof(Int32)) number = CoreFoundationApi.GetInt32Value(value);
+		if(byteSize == sizeof(Int64)) number = CoreFoundationApi.CFNumberGetInt64Value(value);
+		else if(byteSize == sizeof(Int32)) number = CoreFoundationApi.CFNumberGetInt32Value(value);
 		else throw new Exception("Unexpected number of bytes in CFNumber: " + byteSize);
 		properties.Add(key, number);
 	}
