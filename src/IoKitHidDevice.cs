@@ -65,16 +65,17 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     // becomes "Steam Controller 3" with vendor 0x28de and product 0x11fc.
     if (this.LocationId == 0L && this.VendorId == 0x45e && this.ProductId == 0x28e && string.Equals(this.Manufacturer, "Microsoft", StringComparison.OrdinalIgnoreCase)) {
       var type = ControllerKind.Unknown;
+      int prefixLength = 0;
       if (Product.StartsWith("GamePad-", StringComparison.OrdinalIgnoreCase)) {
         type = ControllerKind.GamePad;
+        prefixLength = 8;
       } else if (Product.StartsWith("StreamingGamePad-", StringComparison.OrdinalIgnoreCase)) {
         type = ControllerKind.StreamingGamePad;
+        prefixLength = 17;
       }
       int v;
-      // Both recognized prefixes are parsed from character 8 on, which is right for "GamePad-" (8
-      // chars) but for "StreamingGamePad-" leaves text that is not a plain number, so TryParse
-      // fails and such devices keep their original identity.
-      if (type != ControllerKind.Unknown && int.TryParse(Product.Substring(8), out v)) {
+      // The number is parsed from just after the prefix that matched.
+      if (type != ControllerKind.Unknown && int.TryParse(Product.Substring(prefixLength), out v)) {
         this.deviceNumber = v;
         this.deviceKind = type;
         // Each key is removed before Add because Dictionary.Add throws on a duplicate key.
@@ -509,7 +510,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     if (!this.isOpen) return false;
     try {
       // IOKit returns 0 (kIOReturnSuccess) on success; any other code is reported as false.
-      int result = HidNativeApi.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.IOHIDReportType.Output, (CFIndex)report.reportId, report.buffer, (CFIndex)report.reportLength);
+      int result = HidNativeApi.IOHIDDeviceSetReport(this.deviceRef, HidPropertyKeys.ReportType.Output, (CFIndex)report.reportId, report.buffer, (CFIndex)report.reportLength);
       return result == 0;
     } catch {
       return false;
@@ -533,7 +534,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     CFIndex count = CoreFoundationApi.CFArrayGetCount(elementsRef);
     for (int i = 0; i < (int)count; i++) {
       IntPtr elementRef = CoreFoundationApi.CFArrayGetValueAtIndex(elementsRef, (CFIndex)i);
-      Rewired.Logger.Log("Element " + i + " usagePage = " + HidNativeApi.IOHIDElementGetUsagePage(elementRef) + " usage = " + HidNativeApi.IOHIDElementGetUsage(elementRef) + " isArray = " + HidNativeApi.IOHIDElementIsArray(elementRef) + " elementType = " + HidNativeApi.IOHIDElementGetType(elementRef) + " collectionType = " + HidNativeApi.IOHIDElementGetCollectionType(elementRef) + "cookie = " + HidNativeApi.IOHIDElementGetCookie(elementRef));
+      Rewired.Logger.Log("Element " + i + " usagePage = " + HidNativeApi.IOHIDElementGetUsagePage(elementRef) + " usage = " + HidNativeApi.IOHIDElementGetUsage(elementRef) + " isArray = " + HidNativeApi.IOHIDElementIsArray(elementRef) + " elementType = " + HidNativeApi.IOHIDElementGetType(elementRef) + " collectionType = " + HidNativeApi.IOHIDElementGetCollectionType(elementRef) + "cookie = " + HidNativeApi.WrapElementCookie(elementRef));
     }
     CoreFoundationApi.CFRelease(elementsRef);
   }
@@ -646,6 +647,18 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     }
     return 0;
   }
+  uint IHidDevice.Id { get { return this.deviceService; } }
+  string IHidDevice.ProductName { get { return this.Product; } }
+  string IHidDevice.ManufacturerName { get { return this.Manufacturer; } }
+  Guid IHidDevice.InstanceGuid { get { return this.UniqueGuid; } }
+  HIDDeviceDriver IHidDevice.Driver { get { return this.hidDriver; } }
+  Controller.Extension IHidDevice.Extension { get { return this.controllerExtension; } }
+  ushort IHidDevice.UsagePage { get { return this.PrimaryUsagePage; } }
+  ushort IHidDevice.Usage { get { return this.PrimaryUsage; } }
+  /// <summary>
+  /// The IOKit service and the logical device within it.
+  /// </summary>
+  string IHidDevice.DevicePath { get { return "IOService:" + this.deviceService + "/" + this.logicalDeviceIndex; } }
   public enum OperationMode {
     Reader,
     Listener
