@@ -23,7 +23,11 @@ internal static class Program {
             run.Stop();
         } else {
             var run = new HostPart(script, new ConfigVars(), Console.WriteLine);
-            while (run.Frame <= script.LastFrame + 2) run.RunFrame();
+            // Frames are paced as a 60 Hz host's, so the plug-in's worker threads keep up.
+            while (run.Frame <= script.LastFrame + 2) {
+                run.RunFrame();
+                System.Threading.Thread.Sleep(16);
+            }
             run.Stop();
         }
         return 0;
