@@ -1,5 +1,6 @@
 // The start: a short console program that does the host's part on a device file of the macOS
-// stand-in. Usage: dotnet run --project example -- [--tool] example/<file>
+// stand-in. Usage: dotnet run --project example -- [--tool] [--enhanced] example/<file>
+// (--enhanced turns on enhanced device support, which reads pads that have a driver through it)
 using System;
 using System.Collections.Generic;
 using Rewired;
@@ -11,18 +12,22 @@ using StandIn;
 
 internal static class Program {
     private static int Main(string[] args) {
-        bool tool = args.Length > 0 && args[0] == "--tool";
-        if (args.Length != (tool ? 2 : 1)) {
-            Console.Error.WriteLine("usage: Example [--tool] <device file>");
+        var options = new List<string>(args);
+        bool tool = options.Remove("--tool");
+        bool enhanced = options.Remove("--enhanced");
+        if (options.Count != 1) {
+            Console.Error.WriteLine("usage: Example [--tool] [--enhanced] <device file>");
             return 2;
         }
-        var script = DeviceScript.Load(args[args.Length - 1]);
+        var script = DeviceScript.Load(options[0]);
+        var configVars = new ConfigVars();
+        configVars.osxStandalone_useEnhancedDeviceSupport = enhanced;
         if (tool) {
             var run = new ToolPart(script);
             while (run.Frame <= script.LastFrame + 2) run.RunFrame(Console.WriteLine);
             run.Stop();
         } else {
-            var run = new HostPart(script, new ConfigVars(), Console.WriteLine);
+            var run = new HostPart(script, configVars, Console.WriteLine);
             // Frames are paced as a 60 Hz host's, so the plug-in's worker threads keep up.
             while (run.Frame <= script.LastFrame + 2) {
                 run.RunFrame();
