@@ -527,8 +527,8 @@ internal class JoystickSetup : PlatformInputManager {
 	}
 
 	/// <summary>
-	/// Gives still-unassigned joysticks the ids from a matching stored record. If none of the
-	/// joysticks in the list matches an unused record, the pass stops.
+	/// Gives still-unassigned joysticks the ids from a matching stored record. A joystick with no
+	/// matching unused record keeps waiting for a fresh id.
 	/// </summary>
 	private void AssignIdsFromRecords(int count, List<JoystickDevice> list, JoystickRegistry.MatchMode mode) {
 		JoystickDevice joystick;
@@ -542,7 +542,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 			JoystickRegistry.JoystickRecord record = this.FindUnusedRecord(joystick, list, mode);
 
-			if(record == null) return;
+			if(record == null) continue;
 
 			int id = record.inputManagerId2;
 
