@@ -50,15 +50,22 @@ internal sealed class HidJoystickFactory : HidDevice {
 		return driver.GetHat(index);
 	}
 
+	/// <summary>
+	/// The element identifier tool reads these each frame without updating the device, so they
+	/// first take in the reports that arrived.
+	/// </summary>
 	public float GetAxisValue(int index) {
+		Update();
 		return GetAxis(index);
 	}
 
 	public int GetAxisRawValue(int index) {
+		Update();
 		return driver.GetAxisRaw(index);
 	}
 
 	public int GetHatValue(int index) {
+		Update();
 		return GetHat(index);
 	}
 

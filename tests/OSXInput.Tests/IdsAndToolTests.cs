@@ -41,4 +41,15 @@ public class IdsAndToolTests : HostTest {
             tool.Stop();
         }
     }
+
+    [Fact]
+    public void TheToolReadsADriverPadThroughItsDriver() {
+        var tool = new ToolPart(DeviceScript.Parse(File.ReadAllText("../../../../../example/driver.txt")));
+        try {
+            for (int frame = 0; frame <= 2; frame++) tool.RunFrame(s => { });
+            Assert.Contains(" Axis 0: = 1 (255)", tool.Text.text);
+        } finally {
+            tool.Stop();
+        }
+    }
 }
