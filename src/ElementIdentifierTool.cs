@@ -77,8 +77,9 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
         }
 
         public void SetElementValue(ElementKind kind, int stickIndex, int index, int value) {
-            if (stickIndex < 0 || stickIndex >= this.StickCount) throw new ArgumentOutOfRangeException("stickIndex");
-            StickData stick = this.Sticks[stickIndex];
+            // Button events carry no stick, so a pad with buttons only has none to check.
+            if (kind != ElementKind.Button && (stickIndex < 0 || stickIndex >= this.StickCount)) throw new ArgumentOutOfRangeException("stickIndex");
+            StickData stick = kind == ElementKind.Button ? null : this.Sticks[stickIndex];
             switch (kind) {
                 case ElementKind.None:
                     if (!stick.HasXAxis) throw new Exception(("Stick " + stickIndex) + " has no X-Axis but a value was assigned to it!");

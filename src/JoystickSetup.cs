@@ -963,9 +963,10 @@ internal class JoystickSetup : PlatformInputManager {
 
 			if(!this.IsAvailable) return;
 
-			if(stickIndex < 0 || stickIndex >= this.stickCount) throw new ArgumentOutOfRangeException("stickIndex");
+			// Button events carry no stick, so a pad with buttons only has none to check.
+			if(axis != StickAxis.ButtonAxis && (stickIndex < 0 || stickIndex >= this.stickCount)) throw new ArgumentOutOfRangeException("stickIndex");
 
-			StickState stick = this.sticks[stickIndex];
+			StickState stick = axis == StickAxis.ButtonAxis ? null : this.sticks[stickIndex];
 
 			switch(axis) {
 				case StickAxis.XAxis:

@@ -72,6 +72,20 @@ frame 0 plug odd
     }
 
     [Fact]
+    public void APadWithButtonsOnlyIsRead() {
+        Start(@"
+device pad
+  collection 1:5
+    button 9:1-4
+  end
+frame 0 plug pad
+frame 2 set pad 3 1
+");
+        RunTo(2);
+        Assert.True(Data(0).buttonValues[1]);
+    }
+
+    [Fact]
     public void SteamVirtualPadsAreRenamedFromTheirNumber() {
         Start(Pad.Replace("USB Gamepad", "GamePad-2").Replace("VendorID 0x0079", "VendorID 0x045e").Replace("ProductID 0x0006", "ProductID 0x028e").Replace("LocationID 0x14100000", "Manufacturer \"Microsoft\"") + @"
 device streaming like pad
