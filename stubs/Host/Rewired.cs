@@ -1,6 +1,6 @@
 // Stand-in of the host input library for this project: the types of the namespaces Rewired,
 // Rewired.Internal and Rewired.Interfaces that the plug-in uses, plus the controls the host's part
-// (example program, tests) drives: frame, clock, keys, focus and Reset.
+// (example program, tests) drives: frame, clock, keys and Reset.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -54,7 +54,7 @@ namespace Rewired {
 
 	/// <summary>
 	/// The host's global state. The host's part advances the frame and the clock, sets the keys
-	/// and the focus, and calls Reset between tests.
+	/// and calls Reset between tests.
 	/// </summary>
 	public static class ReInput {
 
@@ -118,11 +118,6 @@ namespace Rewired {
 
 		public static void AddTime(double seconds) {
 			Stopwatch.Global.AddSeconds(seconds);
-		}
-
-		public static void SetApplicationFocus(bool hasFocus) {
-			var handler = ApplicationFocusChangedEvent;
-			if(handler != null) handler(hasFocus);
 		}
 
 		/// <summary>
