@@ -43,7 +43,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
         public JoystickEntry(HidDevice joy) {
             Device = joy;
             // StickCount is nonzero only for Fallback devices. For any other device Sticks stays
-            // null, and SetElementValue rejects every stickIndex, including for buttons.
+            // null, and SetElementValue rejects every stickIndex except for buttons, which carry none.
             StickCount = joy.DeviceType == ToggleState.Hid ? ((FallbackJoystickFactory)joy).StickCount : 0;
             this.AxisCount = joy.TotalStickButtonCount;
             this.HatCount = joy.TotalStickAxisCount;

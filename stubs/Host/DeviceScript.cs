@@ -24,6 +24,8 @@
 //     report NAME HEX...          send an input report (byte 0 = report id), e.g. `01 7f 80` or `017f80`
 //     key KEYCODE...              keys held this frame (UnityEngine.KeyCode names, e.g. Plus, Minus)
 //     wait SECONDS                advance the host clock
+//     focus off|on                the application loses or gets back the focus (joystick input is
+//                                 allowed only with the focus, unless it runs in the background)
 //     vibrate ID MOTOR LEVEL | stop ID   returned to the host's part (ID = the host's controller id)
 using System;
 using System.Collections.Generic;
@@ -44,7 +46,7 @@ namespace StandIn {
 			{ "misc", 1 }, { "hat", 1 }, { "button", 2 }, { "axis", 3 }, { "output", 129 }, { "feature", 257 }, { "collection", 513 },
 		};
 		private static readonly Dictionary<string, int> ArgCounts = new Dictionary<string, int> {
-			{ "plug", 1 }, { "unplug", 1 }, { "set", 3 }, { "report", -2 }, { "key", -1 }, { "wait", 1 }, { "vibrate", 3 }, { "stop", 1 },
+			{ "plug", 1 }, { "unplug", 1 }, { "set", 3 }, { "report", -2 }, { "key", -1 }, { "wait", 1 }, { "focus", 1 }, { "vibrate", 3 }, { "stop", 1 },
 		};
 		private readonly Dictionary<string, DeviceSpec> specs = new Dictionary<string, DeviceSpec>();
 		private readonly Dictionary<string, uint> devices = new Dictionary<string, uint>();
@@ -109,7 +111,7 @@ namespace StandIn {
 
 		/// <summary>
 		/// Applies frame N: plug, unplug, set and report through MacOS (creating each device at its
-		/// first use), the frame's keys (none when it has no key line) and waits through ReInput.
+		/// first use), the frame's keys (none when it has no key line), waits and focus through ReInput.
 		/// Returns the other lines (vibrate, stop) for the host's part.
 		/// </summary>
 		public IList<ScriptLine> ApplyFrame(int frame) {
@@ -127,6 +129,7 @@ namespace StandIn {
 						foreach (string k in a) keys.Add(Key(k));
 						break;
 					case "wait": Rewired.ReInput.AddTime(double.Parse(a[0], CultureInfo.InvariantCulture)); break;
+					case "focus": Rewired.ReInput.SetFocus(a[0] == "on"); break;
 					default: rest.Add(line); break;
 				}
 			}
@@ -145,6 +148,7 @@ namespace StandIn {
 			if (line.Verb == "set") { Number(line.Args[1]); Number(line.Args[2]); }
 			if (line.Verb == "report") Hex(line.Args);
 			if (line.Verb == "wait") double.Parse(line.Args[0], CultureInfo.InvariantCulture);
+			if (line.Verb == "focus" && line.Args[0] != "on" && line.Args[0] != "off") throw new FormatException("expected: focus off|on");
 			if (line.Verb == "key") foreach (string k in line.Args) Key(k);
 			LastFrame = Math.Max(LastFrame, line.Frame);
 			return line;

@@ -60,6 +60,7 @@ namespace Rewired {
 
 		private static uint frame;
 		private static int lastJoystickId = -1;
+		private static volatile bool hasFocus = true;
 		private static ConfigVars config = new ConfigVars();
 		private static readonly UserData userData = new UserData();
 		private static readonly ControllerHelper controllerHelper = new ControllerHelper();
@@ -98,8 +99,11 @@ namespace Rewired {
 
 		public static bool applicationRunInBackground { get; set; }
 
+		/// <summary>
+		/// Input is allowed while the application has the focus.
+		/// </summary>
 		public static bool IsInputAllowed(ControllerType controllerType) {
-			return true;
+			return hasFocus;
 		}
 
 		public static int GetNewJoystickId() {
@@ -121,8 +125,17 @@ namespace Rewired {
 		}
 
 		/// <summary>
+		/// Gives the application the focus or takes it away, and raises ApplicationFocusChangedEvent.
+		/// </summary>
+		public static void SetFocus(bool focus) {
+			hasFocus = focus;
+			Action<bool> handler = ApplicationFocusChangedEvent;
+			if (handler != null) handler(focus);
+		}
+
+		/// <summary>
 		/// Back to the start state: frame 0, no added time, joystick ids from 0, no keys down,
-		/// default config vars, update loop, background flag and platform.
+		/// default config vars, update loop, background flag and platform, and the focus.
 		/// </summary>
 		public static void Reset() {
 			frame = 0;
@@ -132,6 +145,7 @@ namespace Rewired {
 			config = new ConfigVars();
 			currentUpdateLoop = UpdateLoopType.Update;
 			applicationRunInBackground = false;
+			hasFocus = true;
 			UnityTools.platform = Rewired.Platforms.Platform.OSX;
 		}
 	}

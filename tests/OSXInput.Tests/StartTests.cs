@@ -97,4 +97,22 @@ frame 0 plug streaming
         var names = Host.Controllers.Values.Select(c => c.productName + " " + c.hw_vendorId.ToString("x") + ":" + c.hw_productId.ToString("x")).OrderBy(n => n);
         Assert.Equal(new[] { "Steam Controller 2 28de:11fc", "Steam Controller 3 28de:11fc" }, names);
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void MovesOutOfFocusArriveOnlyWhenRunningInTheBackground(bool runInBackground) {
+        Start(Pad + @"
+frame 0 plug pad
+frame 2 focus off
+frame 2 set pad 2 255
+frame 3 focus on
+frame 3 set pad 3 0
+");
+        ReInput.applicationRunInBackground = runInBackground;
+        RunTo(2);
+        Assert.Equal(runInBackground ? 1f : 0f, Data(0).axisValues[0]);
+        RunTo(3);
+        Assert.Equal(-1f, Data(0).axisValues[1]);
+    }
 }
