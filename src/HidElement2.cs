@@ -119,11 +119,13 @@ internal sealed class HidElement2 {
         }
 
         // SPECIAL: Certain usages report an improperly set range. These need special treatment.
-        if(IsButtonAxisOrIgnored((ushort)usage, (ushort)nextUsage, out _unsignedMax)) {
+        bool unsignedMax;
+        if(IsButtonAxisOrIgnored((ushort)usage, (ushort)nextUsage, out unsignedMax)) {
             // Must run after _bitShiftMask is set, because the repaired range is built from it.
             // _isAxis and _unsignedMax are still false while this runs, so MinValue and MaxValue
             // read the reported "Min" and "Max" here.
             FixMaxMin();
+            _unsignedMax = unsignedMax;
             // Only forced-range usages get HasFixedRange; unsigned-max usages keep the repaired
             // range through IsSpecialUsage instead.
             if(!_unsignedMax) _isAxis = true;

@@ -59,6 +59,20 @@ frame 3 set pad 7 0
     }
 
     [Fact]
+    public void APressureButtonIsScaledOnItsReportedRange() {
+        Start(@"
+device pad
+  collection 1:5
+    button 9:1 0..100 8
+  end
+frame 0 plug pad
+frame 2 set pad 2 100
+");
+        RunTo(2);
+        Assert.Equal(1f, Data(0).buttonPressureValues[0], 2);
+    }
+
+    [Fact]
     public void ADeviceWithNoUsableElementsIsNotListed() {
         Start(@"
 device odd
