@@ -51,7 +51,7 @@ internal sealed class HidElement2 {
     /// <summary>
     /// Element can contain preferred state?
     /// </summary>
-    public bool HasPreferredState { get { return (bool)_properties["HasNullState"]; } }
+    public bool HasPreferredState { get { return (bool)_properties["HasPreferredState"]; } }
 
     /// <summary>
     /// Element is an array? Value is bitfield.

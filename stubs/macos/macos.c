@@ -752,8 +752,10 @@ uint32_t IOHIDElementGetReportSize(void *e) { return ((Element *)e)->size; }
 CFIndex IOHIDElementGetLogicalMin(void *e) { return ((Element *)e)->min; }
 CFIndex IOHIDElementGetLogicalMax(void *e) { return ((Element *)e)->max; }
 const void *IOHIDElementGetName(void *e) { return NULL; }
-/* Only the hat switch (1:0x39) has a null state; no element is an array, relative or wrapping. */
+/* Only the hat switch (1:0x39) has a null state; every element comes back to a preferred state
+   when let go; no element is an array, relative or wrapping. */
 Boolean IOHIDElementHasNullState(void *e) { return ((Element *)e)->page == 1 && ((Element *)e)->usage == 0x39; }
+Boolean IOHIDElementHasPreferredState(void *e) { return 1; }
 Boolean IOHIDElementIsArray(void *e) { return 0; }
 Boolean IOHIDElementIsRelative(void *e) { return 0; }
 Boolean IOHIDElementIsWrapping(void *e) { return 0; }

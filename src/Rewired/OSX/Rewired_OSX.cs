@@ -55,6 +55,7 @@ internal static class HidDeviceDescriptor {
 					dic.Add("ElementRefPtr", element);
 					dic.Add("Name", CoreFoundationHelpers.ReadStringValue(HidNativeApi.IOHIDElementGetName(element)));
 					dic.Add("HasNullState", HidNativeApi.IOHIDElementHasNullState(element));
+					dic.Add("HasPreferredState", HidNativeApi.IOHIDElementHasPreferredState(element));
 					dic.Add("IsArray", HidNativeApi.IOHIDElementIsArray(element));
 					dic.Add("IsRelative", HidNativeApi.IOHIDElementIsRelative(element));
 					dic.Add("IsWrapping", HidNativeApi.IOHIDElementIsWrapping(element));
