@@ -137,13 +137,14 @@ internal class HidAxisElement : HidElement {
             if (bitSize > 1 && bitSize < 32)
             {
                 const int one = 1;
-                // range = 2^bitSize. Example for 8 bits unsigned: 0..255 with neutral 128.
+                // range = 2^bitSize. Example for 8 bits unsigned: 0..255 with neutral 128, signed:
+                // -128..127.
                 int range = one << bitSize;
                 if (IsSigned)
                 {
                     NeutralValue = 0;
-                    this.LogicalMin = range * -1;
-                    this.LogicalMax = range - 1;
+                    this.LogicalMin = (range >> 1) * -1;
+                    this.LogicalMax = (range >> 1) - 1;
                 }
                 else
                 {
