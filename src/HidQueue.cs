@@ -73,7 +73,7 @@ internal sealed class HidQueue : IDisposable {
 		for (int i = 0; i < count; i++) {
 			var element = elements[i];
 			AddElement(element);
-			if (recursive) AddElements(element.Children);
+			if (recursive) AddElements(element.Children, true);
 		}
 	}
 
