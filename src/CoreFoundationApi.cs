@@ -70,6 +70,10 @@ internal static class CoreFoundationApi {
     [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl)]
     public static extern TypeId CFBooleanGetTypeID();
 
+    [DllImport(LibraryPath, CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static extern bool CFBooleanGetValue(IntPtr boolean);
+
     /// <summary>
     /// theType is a CFNumberType, e.g. 3 SInt32, 4 SInt64, 9 int.
     /// </summary>

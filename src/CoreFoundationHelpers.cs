@@ -211,7 +211,7 @@ internal static class CoreFoundationHelpers
                         throw new Exception("Dictionary key \"" + cfKey.Value + "\" not found!");
                     }
                 }
-                bool result = Marshal.ReadByte(value) != 0;
+                bool result = CoreFoundationApi.CFBooleanGetValue(value);
                 return result;
             }
         }
@@ -296,7 +296,7 @@ internal static class CoreFoundationHelpers
         {
             return false;
         }
-        bool result = Marshal.ReadByte(cfBoolean) != 0;
+        bool result = CoreFoundationApi.CFBooleanGetValue(cfBoolean);
         return result;
     }
 
