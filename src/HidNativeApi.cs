@@ -712,8 +712,9 @@ internal static class HidNativeApi {
         else {
             System.UInt32 value32;
             TryGetDeviceUIntProperty(device, key.Handle, out value32);
-            // The UInt32 is widened to Int64 with zero extension before it becomes an IntPtr.
-            value = value32;
+            // The UInt32 is reinterpreted as Int32 and sign-extended, so a pointer at or above 2 GB
+            // fits a 32-bit IntPtr again with the same 32 bits.
+            value = (System.Int32)value32;
         }
         // Keeps the key wrapper alive across the native reads for the same reason as in
         // SetDeviceCookieProperty.
