@@ -20,9 +20,9 @@ struct ElementRef
             cookie = 0;
             return;
         }
-        // ToInt32 throws OverflowException in a 64-bit process when the pointer exceeds int range;
-        // the unchecked uint cast keeps the bits, so -1 becomes 4294967295.
-        cookie = (uint)cookie_ptr.ToInt32();
+        // The unchecked uint cast keeps the low 32 bits, so -1 becomes 4294967295 and a cookie
+        // above int range stays as it is.
+        cookie = (uint)cookie_ptr.ToInt64();
     }
 
     public override string ToString() { return cookie.ToString(); }
