@@ -359,7 +359,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
   public void UpdateFinished() {}
   public void StartListening() {
     if (this.isListening) return;
-    // The options value is computed and passed on, but Open always calls IOHIDDeviceOpen with 0.
+    // The options value is passed on to IOHIDDeviceOpen.
     uint options = this.reportsEnabled ? 1u : 0u;
     if (!this.Open(options)) {
       Rewired.Logger.LogError("Error opening HID device! This device will not function.");
@@ -548,7 +548,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     // already open
     if (this.isOpen) return true;
     try {
-      int openResult = HidNativeApi.IOHIDDeviceOpen(this.deviceRef, 0);
+      int openResult = HidNativeApi.IOHIDDeviceOpen(this.deviceRef, options);
       if (openResult != 0) return false;
       this.isOpen = true;
       return true;
