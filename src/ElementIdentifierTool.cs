@@ -117,10 +117,10 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             public readonly int[] Hats;
 
             public StickData(HidElementCollection stick) {
-                this.HasXAxis = stick.FirstElement != null;
-                this.HasYAxis = stick.LastElement != null;
-                this.OtherAxisCount = stick.ElementCount;
-                this.HatCount = stick.ArrayElementCount;
+                this.HasXAxis = stick.XAxis != null;
+                this.HasYAxis = stick.YAxis != null;
+                this.OtherAxisCount = stick.OtherAxisCount;
+                this.HatCount = stick.HatCount;
                 if (this.OtherAxisCount > 0) this.OtherAxes = new int[this.OtherAxisCount];
                 if (this.HatCount > 0) {
                     this.Hats = new int[this.HatCount];

@@ -215,33 +215,33 @@ if((value >= min) && (value <= max))
 return (360 * 100) / ((max - min) + 1) * (value - min); // Return angle in hundredths of a degree
 else return -1; // no direction
 }
-private bool FindFirstElement(out int stickIndex, out HidElement2 element, uint cookie)
+private bool FindXAxis(out int stickIndex, out HidElement2 element, uint cookie)
 {
 stickIndex = 0;
 element = null;
 for(int i = 0; i < sticks.Count; i++)
 {
-HidElement2 first = sticks[i].FirstElement;
-if((first != null) && (first.Cookie == cookie))
+HidElement2 xAxis = sticks[i].XAxis;
+if((xAxis != null) && (xAxis.Cookie == cookie))
 {
 stickIndex = i;
-element = first;
+element = xAxis;
 return true;
 }
 }
 return false;
 }
-private bool FindLastElement(out int stickIndex, out HidElement2 element, uint cookie)
+private bool FindYAxis(out int stickIndex, out HidElement2 element, uint cookie)
 {
 stickIndex = 0;
 element = null;
 for(int i = 0; i < sticks.Count; i++)
 {
-var last = sticks[i].LastElement;
-if((last != null) && (last.Cookie == cookie))
+var yAxis = sticks[i].YAxis;
+if((yAxis != null) && (yAxis.Cookie == cookie))
 {
 stickIndex = i;
-element = last;
+element = yAxis;
 return true;
 }
 }
@@ -255,9 +255,9 @@ element = null;
 for(int i = 0; i < sticks.Count; ++i)
 {
 var stick = sticks[i];
-for(int j = 0; j < stick.ElementCount; ++j)
+for(int j = 0; j < stick.OtherAxisCount; ++j)
 {
-HidElement2 axis = stick.GetElement(j);
+HidElement2 axis = stick.GetOtherAxis(j);
 if(axis != null)
 {
 if(axis.Cookie == cookie)
@@ -280,9 +280,9 @@ element = null;
 for(int i = 0; i < sticks.Count; ++i)
 {
 var stick = sticks[i];
-for(int j = 0; j < stick.ArrayElementCount; ++j)
+for(int j = 0; j < stick.HatCount; ++j)
 {
-HidElement2 hatswitch = stick.GetArrayElement(j);
+HidElement2 hatswitch = stick.GetHat(j);
 if((hatswitch != null) && (hatswitch.Cookie == cookie))
 {
 stickIndex = i;
@@ -372,32 +372,32 @@ for(int i = 0; i < buttons.Count; i++)
 int value = IoKitDevice.ReadElementValue(buttons[i]);
 elementListener.ElementValueChanged_Button(this, i, value);
 }
-for(int devIndex = 0; devIndex < sticks.Count; ++devIndex)
+for(int stickIndex = 0; stickIndex < sticks.Count; ++stickIndex)
 {
-var device = sticks[devIndex];
-if(device.FirstElement != null)
+var stick = sticks[stickIndex];
+if(stick.XAxis != null)
 {
-HidElement2 element = device.FirstElement;
+HidElement2 element = stick.XAxis;
 int value = ScaleAxisValue(element, IoKitDevice.ReadElementValue(element), false);
-elementListener.ElementValueChanged_XAxis(this, devIndex, value);
+elementListener.ElementValueChanged_XAxis(this, stickIndex, value);
 }
-if(device.LastElement != null)
+if(stick.YAxis != null)
 {
-HidElement2 element = device.LastElement;
+HidElement2 element = stick.YAxis;
 int value = ScaleAxisValue(element, IoKitDevice.ReadElementValue(element), false);
-elementListener.ElementValueChanged_YAxis(this, devIndex, value);
+elementListener.ElementValueChanged_YAxis(this, stickIndex, value);
 }
-for(int axisIndex = 0; axisIndex < device.ElementCount; ++axisIndex)
+for(int axisIndex = 0; axisIndex < stick.OtherAxisCount; ++axisIndex)
 {
-HidElement2 axis = device.GetElement(axisIndex);
+HidElement2 axis = stick.GetOtherAxis(axisIndex);
 int axisValue = ScaleAxisValue(axis, IoKitDevice.ReadElementValue(axis), false);
-elementListener.ElementValueChanged_OtherAxis(this, devIndex, axisIndex, axisValue);
+elementListener.ElementValueChanged_OtherAxis(this, stickIndex, axisIndex, axisValue);
 }
-for(int j = 0; j < device.ArrayElementCount; ++j)
+for(int j = 0; j < stick.HatCount; ++j)
 {
-HidElement2 hatswitch = device.GetArrayElement(j);
+HidElement2 hatswitch = stick.GetHat(j);
 int hatswitchValue = GetHatAngle(hatswitch, IoKitDevice.ReadElementValue(hatswitch));
-elementListener.ElementValueChanged_Pov(this, devIndex, j, hatswitchValue);
+elementListener.ElementValueChanged_Pov(this, stickIndex, j, hatswitchValue);
 }
 }
 }
@@ -434,8 +434,8 @@ get
 int count = 0;
 for(int i = 0; i < StickCount; ++i)
 {
-HidElementCollection device = sticks[i];
-if(device != null) count += device.TotalElementCount;
+HidElementCollection stick = sticks[i];
+if(stick != null) count += stick.AxisCount;
 }
 return count;
 }
@@ -447,8 +447,8 @@ get
 int count = 0;
 for(int i = 0; i < StickCount; ++i)
 {
-HidElementCollection device = sticks[i];
-if(device != null) count += device.ArrayElementCount;
+HidElementCollection stick = sticks[i];
+if(stick != null) count += stick.HatCount;
 }
 return count;
 }
@@ -486,16 +486,16 @@ uint cookie = hidValue.Length;
 int rawValue = hidValue.IntegerValue;
 int stickIndex;
 int elementIndex;
-// The lookup order sets the role, and only the first match is reported. A stick's first element is
-// reported as X, its last as Y, then other axes, then hats, and only then buttons.
+// The lookup order sets the role, and only the first match is reported: a stick's X axis, its Y
+// axis, its other axes, its hats, and only then buttons.
 HidElement2 axis;
 // Analog Axes
-if(FindFirstElement(out stickIndex, out axis, cookie))
+if(FindXAxis(out stickIndex, out axis, cookie))
 {
 int value = ScaleAxisValue(axis, rawValue, false);
 elementListener.ElementValueChanged_XAxis(this, stickIndex, value);
 }
-else if(FindLastElement(out stickIndex, out axis, cookie))
+else if(FindYAxis(out stickIndex, out axis, cookie))
 {
 int value = ScaleAxisValue(axis, rawValue, false);
 elementListener.ElementValueChanged_YAxis(this, stickIndex, value);

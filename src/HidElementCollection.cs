@@ -105,27 +105,27 @@ internal sealed class HidElementCollection {
 	}
 
 	// X Axis
-	public HidElement2 FirstElement { get { return xAxis; } }
+	public HidElement2 XAxis { get { return xAxis; } }
 
 	// Y Axis
-	public HidElement2 LastElement { get { return yAxis; } }
+	public HidElement2 YAxis { get { return yAxis; } }
 
 	// Count of axes in 'otherAxes'
-	public int ElementCount { get { return otherAxes.Count; } }
+	public int OtherAxisCount { get { return otherAxes.Count; } }
 
 	// Get axis from 'otherAxes'
-	public HidElement2 GetElement(int index) {
+	public HidElement2 GetOtherAxis(int index) {
 		return otherAxes[index];
 	}
 
 	// Count all axes
-	public int TotalElementCount { get { return (otherAxes.Count + (xAxis == null ? 0 : 1) + (yAxis == null ? 0 : 1)); } }
+	public int AxisCount { get { return (otherAxes.Count + (xAxis == null ? 0 : 1) + (yAxis == null ? 0 : 1)); } }
 
 	// Count of elements in 'hats'
-	public int ArrayElementCount { get { return hats.Count; } }
+	public int HatCount { get { return hats.Count; } }
 
 	// Get element from 'hats'
-	public HidElement2 GetArrayElement(int index) {
+	public HidElement2 GetHat(int index) {
 		return hats[index];
 	}
 

@@ -1375,7 +1375,7 @@ internal class JoystickSetup : PlatformInputManager {
 		}
 
 		/// <summary>
-		/// Extra axes require an index below both xAxisCount and 14.
+		/// Extra axes require an index below both otherAxisCount and 14.
 		/// </summary>
 		private float GetStickAxisValue(StickState stick, OSXAxis axis, int otherAxisIndex) {
 			if(stick == null) return 0f;
@@ -1389,7 +1389,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 				case OSXAxis.Extra:
 					if(otherAxisIndex < 0) return 0f;
-					if(otherAxisIndex >= stick.xAxisCount) return 0f;
+					if(otherAxisIndex >= stick.otherAxisCount) return 0f;
 					if(otherAxisIndex >= 14) return 0f;
 					return this.NormalizeAxis(stick.additionalAxisValues[otherAxisIndex].Value);
 			}
@@ -1705,7 +1705,7 @@ internal class JoystickSetup : PlatformInputManager {
 						continue;
 
 					case OSXAxis.Extra:
-						if(axis.sourceOtherAxis >= 0 && axis.sourceOtherAxis < stick.xAxisCount) stick.additionalAxisValues[axis.sourceOtherAxis] = new TimedAxisValue(rawZero, timestamp);
+						if(axis.sourceOtherAxis >= 0 && axis.sourceOtherAxis < stick.otherAxisCount) stick.additionalAxisValues[axis.sourceOtherAxis] = new TimedAxisValue(rawZero, timestamp);
 						continue;
 				}
 			}
@@ -2086,7 +2086,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 			public readonly bool hasXAxis;
 			public readonly bool hasYAxis;
-			public readonly int xAxisCount;
+			public readonly int otherAxisCount;
 			public readonly int hatCount;
 			public TimedAxisValue xAxisValue;
 			public TimedAxisValue yAxisValue;
@@ -2094,18 +2094,18 @@ internal class JoystickSetup : PlatformInputManager {
 			public readonly TimedHatValue[] hatValues;
 
 			/// <summary>
-			/// FirstElement gives X, LastElement gives Y, ElementCount sets the number of extra
-			/// axes and ArrayElementCount sets the number of hats. Hats start at -1 (not pressed).
+			/// The stick's X and Y axes, the number of its other axes and the number of its hats set
+			/// what is held here. Hats start at -1 (not pressed).
 			/// The arrays stay null when their count is 0.
 			/// </summary>
 			public StickState(HidElementCollection stick) {
 
-				this.hasXAxis = stick.FirstElement != null;
-				this.hasYAxis = stick.LastElement != null;
-				this.xAxisCount = stick.ElementCount;
-				this.hatCount = stick.ArrayElementCount;
+				this.hasXAxis = stick.XAxis != null;
+				this.hasYAxis = stick.YAxis != null;
+				this.otherAxisCount = stick.OtherAxisCount;
+				this.hatCount = stick.HatCount;
 
-				if(this.xAxisCount > 0) this.additionalAxisValues = new TimedAxisValue[this.xAxisCount];
+				if(this.otherAxisCount > 0) this.additionalAxisValues = new TimedAxisValue[this.otherAxisCount];
 
 				if(this.hatCount > 0) {
 					this.hatValues = new TimedHatValue[this.hatCount];
@@ -2120,7 +2120,7 @@ internal class JoystickSetup : PlatformInputManager {
 			}
 
 			public void SetAxisValue(int index, int value, double timestamp) {
-				if(index < 0 || index >= this.xAxisCount) throw new ArgumentOutOfRangeException("index");
+				if(index < 0 || index >= this.otherAxisCount) throw new ArgumentOutOfRangeException("index");
 
 				this.additionalAxisValues[index].Value = value;
 				this.additionalAxisValues[index].Timestamp = timestamp;

@@ -27,12 +27,12 @@ public class ClassificationTests {
             if (!stick.TryAddElement(element)) rejected.Add(element);
         }
 
-        Assert.Equal(0x30, stick.FirstElement.Usage.UsageId);
-        Assert.Equal(0x31, stick.LastElement.Usage.UsageId);
-        Assert.Equal(1, stick.ElementCount);
-        Assert.Equal(0x32, stick.GetElement(0).Usage.UsageId);
-        Assert.Equal(1, stick.ArrayElementCount);
-        Assert.Equal(3, stick.TotalElementCount);
+        Assert.Equal(0x30, stick.XAxis.Usage.UsageId);
+        Assert.Equal(0x31, stick.YAxis.Usage.UsageId);
+        Assert.Equal(1, stick.OtherAxisCount);
+        Assert.Equal(0x32, stick.GetOtherAxis(0).Usage.UsageId);
+        Assert.Equal(1, stick.HatCount);
+        Assert.Equal(3, stick.AxisCount);
         HidElement2 button = Assert.Single(rejected);
         Assert.True(HidUsagePages.IsButtonUsage(button.Usage.UsagePage, button.Usage.UsageId));
     }
