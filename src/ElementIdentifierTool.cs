@@ -45,8 +45,8 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             // StickCount is nonzero only for Fallback devices. For any other device Sticks stays
             // null, and SetElementValue rejects every stickIndex except for buttons, which carry none.
             StickCount = joy.DeviceType == ToggleState.Hid ? ((FallbackJoystickFactory)joy).StickCount : 0;
-            this.AxisCount = joy.TotalStickButtonCount;
-            this.HatCount = joy.TotalStickAxisCount;
+            this.AxisCount = joy.TotalStickAxisCount;
+            this.HatCount = joy.TotalStickHatCount;
             this.ButtonCount = joy.ButtonCount;
 
             this.LastAxisCount = this.AxisCount;
@@ -247,9 +247,9 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
 
         this.text += "\n";
         if (entry.Device.DeviceType == ToggleState.Hid) AddLine("Stick Count", ((FallbackJoystickFactory)entry.Device).StickCount);
-        AddLine("Axis Count", entry.Device.TotalStickButtonCount);
+        AddLine("Axis Count", entry.Device.TotalStickAxisCount);
         AddLine("Button Count", entry.Device.ButtonCount);
-        AddLine("Hat Count", entry.Device.TotalStickAxisCount);
+        AddLine("Hat Count", entry.Device.TotalStickHatCount);
 
         this.text += "\n";
         // Fallback devices show the values cached from element callbacks. HID devices are read
@@ -268,10 +268,10 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             }
         } else if (entry.Device.DeviceType == ToggleState.Native) {
             HidJoystickFactory hidDevice = (HidJoystickFactory)entry.Device;
-            for (int axisIndex = 0; axisIndex < entry.Device.TotalStickButtonCount; axisIndex++) {
+            for (int axisIndex = 0; axisIndex < entry.Device.TotalStickAxisCount; axisIndex++) {
                 AddLine(" Axis " + axisIndex + ":", hidDevice.GetAxisValue(axisIndex) + " (" + hidDevice.GetAxisRawValue(axisIndex) + ")");
             }
-            for (int hatIndex = 0; hatIndex < entry.Device.TotalStickAxisCount; hatIndex++) {
+            for (int hatIndex = 0; hatIndex < entry.Device.TotalStickHatCount; hatIndex++) {
                 AddLine(" Hat " + hatIndex + ":", hidDevice.GetHatValue(hatIndex));
             }
         }

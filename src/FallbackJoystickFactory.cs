@@ -427,7 +427,7 @@ get
 return buttons.Count;
 }
 }
-public override int TotalStickButtonCount
+public override int TotalStickAxisCount
 {
 get
 {
@@ -440,7 +440,7 @@ if(stick != null) count += stick.AxisCount;
 return count;
 }
 }
-public override int TotalStickAxisCount
+public override int TotalStickHatCount
 {
 get
 {

@@ -23,11 +23,11 @@ internal abstract class HidDevice : IDisposable, IHidDevice, JoystickElement {
     /// <summary>
     /// Number of axes over all sticks.
     /// </summary>
-    public abstract int TotalStickButtonCount { get; }
+    public abstract int TotalStickAxisCount { get; }
     /// <summary>
     /// Number of hats over all sticks.
     /// </summary>
-    public abstract int TotalStickAxisCount { get; }
+    public abstract int TotalStickHatCount { get; }
     public abstract int ForceFeedbackMotorCount { get; }
     public abstract bool HasForceFeedback { get; }
     public abstract void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors);
@@ -95,8 +95,8 @@ internal abstract class HidDevice : IDisposable, IHidDevice, JoystickElement {
     public int JoystickId { get { return this.SystemId; } }
     public ToggleState State { get { return this.DeviceType; } }
     public Rewired.InputSource Source { get { return this.InputSource; } }
-    public int AxisCount { get { return this.TotalStickButtonCount; } }
-    public int PovCount { get { return this.TotalStickAxisCount; } }
+    public int AxisCount { get { return this.TotalStickAxisCount; } }
+    public int PovCount { get { return this.TotalStickHatCount; } }
     public bool SupportsVibration { get { return this.HasForceFeedback; } }
     public int MotorCount { get { return this.ForceFeedbackMotorCount; } }
     public string Identifier { get { return this.HardwareIdentifier; } }

@@ -30,8 +30,8 @@ internal sealed class HidJoystickFactory : HidDevice {
 	public override ToggleState DeviceType { get { return ToggleState.Native; } }
 	public override Rewired.InputSource InputSource { get { return Rewired.InputSource.InternalDriver; } }
 	public override int ButtonCount { get { return driver.ButtonCount; } }
-	public override int TotalStickButtonCount { get { return driver.AxisCount; } }
-	public override int TotalStickAxisCount { get { return driver.HatCount; } }
+	public override int TotalStickAxisCount { get { return driver.AxisCount; } }
+	public override int TotalStickHatCount { get { return driver.HatCount; } }
 	public override int ForceFeedbackMotorCount { get { return driver.MotorCount; } }
 	public override bool HasForceFeedback { get { return driver.MotorCount > 0; } }
 

@@ -863,11 +863,11 @@ internal class JoystickSetup : PlatformInputManager {
 			// axisCount and buttonCount start as the raw device counts. LoadHardwareMap then
 			// replaces them with the map's counts, so the hardware* copies below must be taken
 			// before that call to keep the raw values.
-			this.axisCount = joystick.TotalStickButtonCount;
+			this.axisCount = joystick.TotalStickAxisCount;
 			this.buttonCount = joystick.ButtonCount;
 			this.hardwareAxisCount = this.axisCount;
 			this.hardwareButtonCount = this.buttonCount;
-			this.hardwareHatCount = joystick.TotalStickAxisCount;
+			this.hardwareHatCount = joystick.TotalStickHatCount;
 			this.inputManagerIdValue = -1;
 			this.rewiredIdValue = -1;
 			this.systemIdValue = joystick.SystemId;
