@@ -8,10 +8,10 @@ using Rewired.Interfaces;
 
 sealed class ElementIdentifierTool : IElementIdentifierTool {
     private enum ElementKind {
-        None,
+        XAxis,
         YAxis,
         OtherAxis,
-        XAxis,
+        Hat,
         Button
     };
 
@@ -81,7 +81,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             if (kind != ElementKind.Button && (stickIndex < 0 || stickIndex >= this.StickCount)) throw new ArgumentOutOfRangeException("stickIndex");
             StickData stick = kind == ElementKind.Button ? null : this.Sticks[stickIndex];
             switch (kind) {
-                case ElementKind.None:
+                case ElementKind.XAxis:
                     if (!stick.HasXAxis) throw new Exception(("Stick " + stickIndex) + " has no X-Axis but a value was assigned to it!");
                     stick.XAxis = value;
                     break;
@@ -92,7 +92,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
                 case ElementKind.OtherAxis:
                     stick.SetOtherAxis(index, value);
                     break;
-                case ElementKind.XAxis:
+                case ElementKind.Hat:
                     stick.SetHat(index, value);
                     break;
                 case ElementKind.Button:

@@ -347,10 +347,10 @@ internal class JoystickSetup : PlatformInputManager {
 				for(i = 0; i < this.joystickCount; i++) {
 					// Matches by reference to the device object that produced the event. Events
 					// for a device not in the list are dropped.
-					if((object)this.joysticks[i].rawJoystick != (object)pendingEvent.rawEvent) continue;
+					if((object)this.joysticks[i].rawJoystick != (object)pendingEvent.joystick) continue;
 
-					// Flags carries the element index for extra axes, hats and buttons.
-					this.joysticks[i].SetStickAxis((StickAxis)pendingEvent.Axis, pendingEvent.Index, pendingEvent.Flags, pendingEvent.Value, pendingEvent.Timestamp);
+					// The element index is used by extra axes, hats and buttons.
+					this.joysticks[i].SetElementValue((ElementType)pendingEvent.ElementType, pendingEvent.StickIndex, pendingEvent.ElementIndex, pendingEvent.Value, pendingEvent.Timestamp);
 					break;
 				}
 
@@ -665,7 +665,7 @@ internal class JoystickSetup : PlatformInputManager {
 	/// <summary>
 	/// Handles input from the system joystick manager threaded loop.
 	/// </summary>
-	private void OnElementChanged(JoystickElement element, int axis, int index, int flags, int value) {
+	private void OnElementChanged(JoystickElement element, int elementType, int stickIndex, int elementIndex, int value) {
 
 		// Events are dropped while not ready, for a null element, or when joystick input is not
 		// allowed and the app does not run in the background. The timestamp is taken at enqueue
@@ -674,7 +674,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 		lock(this.queueLock) {
 
-			var pendingEvent = PendingJoystickEvent.Acquire(element, axis, index, flags, value, ReInput.realTime);
+			var pendingEvent = PendingJoystickEvent.Acquire(element, elementType, stickIndex, elementIndex, value, ReInput.realTime);
 
 			this.eventQueue.Enqueue(pendingEvent);
 		}
@@ -959,35 +959,35 @@ internal class JoystickSetup : PlatformInputManager {
 		/// Values are stored raw and normalized on read. X and Y ignore elementIndex. An
 		/// out-of-range stick or a missing X or Y axis throws.
 		/// </summary>
-		public void SetStickAxis(StickAxis axis, int stickIndex, int elementIndex, int value, double timestamp) {
+		public void SetElementValue(ElementType elementType, int stickIndex, int elementIndex, int value, double timestamp) {
 
 			if(!this.IsAvailable) return;
 
 			// Button events carry no stick, so a pad with buttons only has none to check.
-			if(axis != StickAxis.ButtonAxis && (stickIndex < 0 || stickIndex >= this.stickCount)) throw new ArgumentOutOfRangeException("stickIndex");
+			if(elementType != ElementType.Button && (stickIndex < 0 || stickIndex >= this.stickCount)) throw new ArgumentOutOfRangeException("stickIndex");
 
-			StickState stick = axis == StickAxis.ButtonAxis ? null : this.sticks[stickIndex];
+			StickState stick = elementType == ElementType.Button ? null : this.sticks[stickIndex];
 
-			switch(axis) {
-				case StickAxis.XAxis:
+			switch(elementType) {
+				case ElementType.XAxis:
 					if(!stick.hasXAxis) throw new Exception("Stick " + stickIndex + " has no X-Axis but a value was assigned to it!");
 					stick.xAxisValue = new TimedAxisValue(value, timestamp);
 					break;
 
-				case StickAxis.YAxis:
+				case ElementType.YAxis:
 					if(!stick.hasYAxis) throw new Exception("Stick " + stickIndex + " has no Y-Axis but a value was assigned to it!");
 					stick.yAxisValue = new TimedAxisValue(value, timestamp);
 					break;
 
-				case StickAxis.ZAxis:
+				case ElementType.OtherAxis:
 					stick.SetAxisValue(elementIndex, value, timestamp);
 					break;
 
-				case StickAxis.RotationAxis:
+				case ElementType.Hat:
 					stick.SetHatValue(elementIndex, value, timestamp);
 					break;
 
-				case StickAxis.ButtonAxis:
+				case ElementType.Button:
 					this.SetButtonValue(elementIndex, value, timestamp);
 					break;
 
@@ -2486,10 +2486,10 @@ internal class JoystickSetup : PlatformInputManager {
 		private static ObjectPool<PendingJoystickEvent> pool;
 		private static Func<PendingJoystickEvent> factory;
 
-		public JoystickElement rawEvent;
-		public int Axis;
-		public int Index;
-		public int Flags;
+		public JoystickElement joystick;
+		public int ElementType;
+		public int StickIndex;
+		public int ElementIndex;
 		public int Value;
 		public double Timestamp;
 
@@ -2504,14 +2504,14 @@ internal class JoystickSetup : PlatformInputManager {
 		private PendingJoystickEvent() {
 		}
 
-		public static PendingJoystickEvent Acquire(JoystickElement element, int axis, int index, int flags, int value, double timestamp) {
+		public static PendingJoystickEvent Acquire(JoystickElement element, int elementType, int stickIndex, int elementIndex, int value, double timestamp) {
 
 			PendingJoystickEvent pendingEvent = PendingJoystickEvent.pool.Get();
 
-			pendingEvent.rawEvent = element;
-			pendingEvent.Axis = axis;
-			pendingEvent.Index = index;
-			pendingEvent.Flags = flags;
+			pendingEvent.joystick = element;
+			pendingEvent.ElementType = elementType;
+			pendingEvent.StickIndex = stickIndex;
+			pendingEvent.ElementIndex = elementIndex;
 			pendingEvent.Value = value;
 			pendingEvent.Timestamp = timestamp;
 
@@ -2532,14 +2532,14 @@ internal class JoystickSetup : PlatformInputManager {
 	}
 
 	/// <summary>
-	/// Cast from the int axis that arrives in OnElementChanged, so this numbering must match what
-	/// the monitor sends.
+	/// Cast from the int element type that arrives in OnElementChanged, so this numbering must match
+	/// what the monitor sends.
 	/// </summary>
-	private enum StickAxis : int {
+	private enum ElementType : int {
 		XAxis = 0,
 		YAxis = 1,
-		ZAxis = 2,
-		RotationAxis = 3,
-		ButtonAxis = 4,
+		OtherAxis = 2,
+		Hat = 3,
+		Button = 4,
 	}
 }
