@@ -49,7 +49,7 @@ internal abstract class HidDevice : IDisposable, IHidDevice, JoystickElement {
         if (ReferenceEquals(this, other)) return true;
         if (this.VendorId != other.VendorId || this.ProductId != other.ProductId || this.Version != other.Version) return false;
         if (this.ProductName != other.ProductName || this.Manufacturer != other.Manufacturer) return false;
-        if (this.LocationId != other.LocationId || this.SystemId2 != other.SystemId2) return false;
+        if (this.LocationId != other.LocationId || this.LogicalDeviceIndex != other.LogicalDeviceIndex) return false;
         if (useSerialNumber && this.SerialNumber != other.SerialNumber) return false;
         return true;
     }
@@ -86,7 +86,7 @@ internal abstract class HidDevice : IDisposable, IHidDevice, JoystickElement {
     /// <summary>
     /// The index of the logical device (top-level collection) within its physical device.
     /// </summary>
-    public int SystemId2 { get { return this.ioKitDevice.LogicalDeviceIndex; } }
+    public int LogicalDeviceIndex { get { return this.ioKitDevice.LogicalDeviceIndex; } }
     public long SecondaryId { get { return this.ioKitDevice.LocationId; } }
     public string HardwareIdentifier { get { return this.ioKitDevice.ProductGuid.ToString(); } }
 

@@ -118,7 +118,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 			if(joystick == null) continue;
 
-			joystick.SetUpdateLoop2(currentUpdateLoop);
+			joystick.SetUpdateLoop(currentUpdateLoop);
 		}
 
 		// Queued element events are applied before UpdateJoysticks, so this frame's axis and
@@ -133,7 +133,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 			if(joystick == null) continue;
 
-			joystick.ClearWasTrueThisFrame2();
+			joystick.ClearWasTrueThisFrame();
 		}
 
 		// Runs last, after joysticks have had their chance to call HadInput through wakeSystem.
@@ -544,7 +544,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 			if(record == null) continue;
 
-			int id = record.inputManagerId2;
+			int id = record.inputManagerId;
 
 			if(id < 0) continue;
 
@@ -552,11 +552,11 @@ internal class JoystickSetup : PlatformInputManager {
 			// one is used instead. The record is updated so it follows the new id.
 			if(!this.IsIdUnused(list, id)) {
 				id = this.GetFirstFreeInputManagerId(list);
-				record.inputManagerId2 = id;
+				record.inputManagerId = id;
 			}
 
 			joystick.inputManagerId = id;
-			joystick.rewiredId = record.rewiredId2;
+			joystick.rewiredId = record.rewiredId;
 
 			this.registry.RegisterJoystick(joystick);
 		}
@@ -574,7 +574,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 		while(i < records.Count) {
 
-			if(records[i].inputManagerId2 < 0 || !records[i].IsMatch(joystick, mode, false) || this.ContainsRewiredId(list, records[i].rewiredId2)) {
+			if(records[i].inputManagerId < 0 || !records[i].IsMatch(joystick, mode, false) || this.ContainsRewiredId(list, records[i].rewiredId)) {
 				i++;
 
 				continue;
@@ -1056,7 +1056,7 @@ internal class JoystickSetup : PlatformInputManager {
 		}
 		#region Internal Input
 
-		public void SetUpdateLoop2(UpdateLoopType updateLoop) {
+		public void SetUpdateLoop(UpdateLoopType updateLoop) {
 			if(!this.IsAvailable) return;
 
 			int i;
@@ -1064,7 +1064,7 @@ internal class JoystickSetup : PlatformInputManager {
 			for(i = 0; i < this.hardwareButtonCount; i++) {
 				if(this.hardwareButtons[i] == null) continue;
 
-				this.hardwareButtons[i].SetUpdateLoop3(updateLoop);
+				this.hardwareButtons[i].SetUpdateLoop(updateLoop);
 			}
 
 		}
@@ -1092,7 +1092,7 @@ internal class JoystickSetup : PlatformInputManager {
 		/// <summary>
 		/// Clears the flag only in each button's current loop.
 		/// </summary>
-		public void ClearWasTrueThisFrame2() {
+		public void ClearWasTrueThisFrame() {
 
 			if(!this.IsAvailable) return;
 
@@ -1103,7 +1103,7 @@ internal class JoystickSetup : PlatformInputManager {
 			for(i = 0; i < this.hardwareButtonCount; i++) {
 				if(this.hardwareButtons[i] == null) continue;
 
-				this.hardwareButtons[i].ClearWasTrueThisFrame3();
+				this.hardwareButtons[i].ClearWasTrueThisFrame();
 			}
 		}
 
@@ -2019,11 +2019,11 @@ internal class JoystickSetup : PlatformInputManager {
 		#region IDisposable
 
 		~JoystickDevice() {
-			this.Dispose3(false);
+			this.Dispose(false);
 		}
 
 		public void Dispose() {
-			this.Dispose3(true);
+			this.Dispose(true);
 
 			GC.SuppressFinalize(this);
 		}
@@ -2031,7 +2031,7 @@ internal class JoystickSetup : PlatformInputManager {
 		/// <summary>
 		/// Only sets the flag, which turns IsAvailable false.
 		/// </summary>
-		protected virtual void Dispose3(bool disposing) {
+		protected virtual void Dispose(bool disposing) {
 
 			if(this.isDisposed) return;
 
@@ -2237,11 +2237,11 @@ internal class JoystickSetup : PlatformInputManager {
 				this.loopSet = other.loopSet;
 			}
 
-			public void SetUpdateLoop3(UpdateLoopType updateLoop) {
+			public void SetUpdateLoop(UpdateLoopType updateLoop) {
 				this.loopSet.SetUpdateLoop(updateLoop);
 			}
 
-			public void ClearWasTrueThisFrame3() {
+			public void ClearWasTrueThisFrame() {
 				this.loopSet.Current.ClearWasTrueThisFrame();
 			}
 
@@ -2320,8 +2320,8 @@ internal class JoystickSetup : PlatformInputManager {
 
 				if(!record.IsMatch(joystick, MatchMode.Strict, true)) continue;
 
-				record.rewiredId2 = joystick.rewiredId;
-				record.inputManagerId2 = joystick.inputManagerId;
+				record.rewiredId = joystick.rewiredId;
+				record.inputManagerId = joystick.inputManagerId;
 				record.stickCount = joystick.stickCount;
 				record.hardwareAxisCount = joystick.hardwareAxisCount;
 				record.hardwareButtonCount = joystick.hardwareButtonCount;
@@ -2333,7 +2333,7 @@ internal class JoystickSetup : PlatformInputManager {
 				record.productId = joystick.rawJoystick.ProductId;
 				record.hardwareVersion = joystick.rawJoystick.Version;
 				record.secondaryId = joystick.rawJoystick.SecondaryId;
-				record.systemId2 = joystick.rawJoystick.SystemId2;
+				record.logicalDeviceIndex = joystick.rawJoystick.LogicalDeviceIndex;
 				this.RemoveDuplicateRecords(joystick.rewiredId, i);
 				return;
 			}
@@ -2346,8 +2346,8 @@ internal class JoystickSetup : PlatformInputManager {
 			var list = this.records;
 
 			var record = new JoystickRecord();
-			record.rewiredId2 = joystick.rewiredId;
-			record.inputManagerId2 = joystick.inputManagerId;
+			record.rewiredId = joystick.rewiredId;
+			record.inputManagerId = joystick.inputManagerId;
 			record.stickCount = joystick.stickCount;
 			record.hardwareAxisCount = joystick.hardwareAxisCount;
 			record.hardwareButtonCount = joystick.hardwareButtonCount;
@@ -2359,7 +2359,7 @@ internal class JoystickSetup : PlatformInputManager {
 			record.productId = joystick.rawJoystick.ProductId;
 			record.hardwareVersion = joystick.rawJoystick.Version;
 			record.secondaryId = joystick.rawJoystick.SecondaryId;
-			record.systemId2 = joystick.rawJoystick.SystemId2;
+			record.logicalDeviceIndex = joystick.rawJoystick.LogicalDeviceIndex;
 			list.Add(record);
 			this.RemoveDuplicateRecords(joystick.rewiredId, this.records.Count - 1);
 		}
@@ -2401,7 +2401,7 @@ internal class JoystickSetup : PlatformInputManager {
 			while(i >= 0) {
 
 				// Remove other records assigned to this ID number
-				if(i != keepIndex && this.records[i].rewiredId2 == rewiredId) {
+				if(i != keepIndex && this.records[i].rewiredId == rewiredId) {
 					this.records.RemoveAt(i);
 				}
 
@@ -2412,8 +2412,8 @@ internal class JoystickSetup : PlatformInputManager {
 
 		public class JoystickRecord {
 
-			public int rewiredId2;
-			public int inputManagerId2;
+			public int rewiredId;
+			public int inputManagerId;
 			public int stickCount;
 			public int hardwareAxisCount;
 			public int hardwareButtonCount;
@@ -2425,15 +2425,15 @@ internal class JoystickSetup : PlatformInputManager {
 			public int productId;
 			public long hardwareVersion;
 			public long secondaryId;
-			public int systemId2;
+			public int logicalDeviceIndex;
 
 			/// <summary>
-			/// A shared rewiredId always matches. Otherwise the counts and SystemId2 must match in
-			/// both modes, and only Strict also compares the serial number. An unknown mode throws.
+			/// A shared rewiredId always matches. Otherwise the counts and the logical device index must
+			/// match in both modes, and only Strict also compares the serial number. An unknown mode throws.
 			/// </summary>
 			public bool IsMatch(JoystickDevice joystick, MatchMode mode, bool idOnly) {
 				
-				if(joystick.rewiredId == this.rewiredId2) return true;
+				if(joystick.rewiredId == this.rewiredId) return true;
 
 				if(idOnly) return false;
 
@@ -2442,7 +2442,7 @@ internal class JoystickSetup : PlatformInputManager {
 				if(this.hardwareButtonCount != joystick.hardwareButtonCount) return false;
 				if(this.hardwareAxisCount != joystick.hardwareAxisCount) return false;
 				if(this.hardwareHatCount != joystick.hardwareHatCount) return false;
-				if(this.systemId2 != joystick.rawJoystick.SystemId2) return false;
+				if(this.logicalDeviceIndex != joystick.rawJoystick.LogicalDeviceIndex) return false;
 
 				if(mode == MatchMode.Strict) {
 					if(this.vendorId != joystick.rawJoystick.VendorId) return false;
