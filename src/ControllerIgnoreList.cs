@@ -9,8 +9,8 @@ internal static class ControllerIgnoreList {
     private const string SteamApiLibrary = "libsteam_api";
     private const ushort ValveVID = 0x28DE;
 
-    private static readonly System.Collections.Generic.List<Rewired.PidVid> _disallowList = new System.Collections.Generic.List<Rewired.PidVid>();
-    private static readonly System.Collections.Generic.List<Rewired.PidVid> _allowList = new System.Collections.Generic.List<Rewired.PidVid>();
+    private static readonly System.Collections.Generic.List<Rewired.PidVid> _ignoreExceptList = new System.Collections.Generic.List<Rewired.PidVid>();
+    private static readonly System.Collections.Generic.List<Rewired.PidVid> _ignoreList = new System.Collections.Generic.List<Rewired.PidVid>();
 
     private static bool hasInit;
     private static bool _enableJoystickListHIDOptifix;
@@ -30,25 +30,25 @@ internal static class ControllerIgnoreList {
     }
 
     /// <summary>
-    /// Two modes. If _disallowList has entries, the Valve vendor is always rejected and every other
-    /// device passes unless it is listed. Otherwise only devices in _allowList pass, so with both
-    /// lists empty nothing is allowed.
+    /// Two modes. If _ignoreExceptList has entries, every device is ignored unless it is listed or of
+    /// the Valve vendor. Otherwise only devices in _ignoreList are ignored, so with both lists empty
+    /// nothing is.
     /// </summary>
-    internal static bool IsDeviceAllowed(ushort vendorId, ushort productId) {
+    internal static bool IsDeviceIgnored(ushort vendorId, ushort productId) {
         if(!enableJoystickListHIDOptifix) return false;
-        int count = _disallowList.Count;
+        int count = _ignoreExceptList.Count;
         if(count > 0) {
             if(vendorId == ValveVID) return false;
             for(int i = 0; i < count; i++) {
-                var blocked = _disallowList[i];
-                if(blocked.productId == productId && blocked.vendorId == vendorId) return false;
+                var kept = _ignoreExceptList[i];
+                if(kept.productId == productId && kept.vendorId == vendorId) return false;
             }
             return true;
         }
-        count = _allowList.Count;
+        count = _ignoreList.Count;
         for(int i = 0; i < count; i++) {
-            var allowed = _allowList[i];
-            if(allowed.productId == productId && allowed.vendorId == vendorId) return true;
+            var ignored = _ignoreList[i];
+            if(ignored.productId == productId && ignored.vendorId == vendorId) return true;
         }
         return false;
     }
@@ -61,8 +61,8 @@ internal static class ControllerIgnoreList {
     internal static void LoadIgnoreLists() {
         // Each call clears its destination list first, so reloading replaces entries rather than
         // appending.
-        LoadSDLIgnoreControllerVar(Environment.GetEnvironmentVariable("SDL_GAMECONTROLLER_IGNORE_DEVICES"), _allowList);
-        LoadSDLIgnoreControllerVar(Environment.GetEnvironmentVariable("SDL_GAMECONTROLLER_IGNORE_DEVICES_EXCEPT"), _disallowList);
+        LoadSDLIgnoreControllerVar(Environment.GetEnvironmentVariable("SDL_GAMECONTROLLER_IGNORE_DEVICES"), _ignoreList);
+        LoadSDLIgnoreControllerVar(Environment.GetEnvironmentVariable("SDL_GAMECONTROLLER_IGNORE_DEVICES_EXCEPT"), _ignoreExceptList);
     }
 
     private static void LoadSDLIgnoreControllerVar(string sdlIgnoreControllerVar, System.Collections.Generic.List<Rewired.PidVid> destList) {

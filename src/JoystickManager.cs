@@ -295,7 +295,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
                 if (requireLocation && device.LocationId == 0L) {
                     return;
                 }
-                if (ControllerIgnoreList.IsDeviceAllowed((ushort)device.VendorId, (ushort)device.ProductId)) {
+                if (ControllerIgnoreList.IsDeviceIgnored((ushort)device.VendorId, (ushort)device.ProductId)) {
                     return;
                 }
             }

@@ -1,10 +1,10 @@
 using System;
 using Xunit;
 
-// SDL's controller ignore lists: IsDeviceAllowed answers "is this pad ignored".
+// SDL's controller ignore lists.
 public class IgnoreListTests : IDisposable {
     private static bool Ignored(ushort vendor, ushort product) {
-        return ControllerIgnoreList.IsDeviceAllowed(vendor, product);
+        return ControllerIgnoreList.IsDeviceIgnored(vendor, product);
     }
 
     private static void Load(string ignore, string except) {
