@@ -36,7 +36,7 @@ ParseElements(logicalDevices[IoKitDevice.LogicalDeviceIndex]);
 buttons.Sort(HidElement2.CompareByUsage);
 // Output elements are ordered with stick elements first, then the sorted buttons.
 IoKitDevice.SetOutputElements(CollectAllElements());
-IoKitDevice.InputReportReceived += OnInputReport;
+IoKitDevice.QueueValuesAvailable += OnQueueValues;
 
 } 
 catch
@@ -476,13 +476,13 @@ public override void StopVibration()
 if(!HasForceFeedback) return;
 (forceFeedbackDevice as IForceFeedbackDevice).StopVibration();
 }
-private void OnInputReport(HidQueue queue)
+private void OnQueueValues(HidQueue queue)
 {
 if(queue == null) return;
 HidValue hidValue = default(HidValue);
 while(queue.TryReadValue(ref hidValue))
 {
-uint cookie = hidValue.Length;
+uint cookie = hidValue.Cookie;
 int rawValue = hidValue.IntegerValue;
 int stickIndex;
 int elementIndex;
@@ -557,7 +557,7 @@ if(disposing)
 {
 if(IoKitDevice != null)
 {
-IoKitDevice.InputReportReceived -= OnInputReport;
+IoKitDevice.QueueValuesAvailable -= OnQueueValues;
 
 }
 // After this, HasValidElements guards against the null lists, but the other members expect them to

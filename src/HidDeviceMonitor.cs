@@ -34,7 +34,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
     private nint _ioManagerRef = IntPtr.Zero; // IOHIDManagerRef
     private nint _runloopRef = IntPtr.Zero;
     private bool _isOpen = false;
-    private JoystickManager _driver;
+    private JoystickManager _joystickManager;
     private bool _useCustomDrivers;
     /// <summary>
     /// The delegates are kept in fields so the GC cannot collect them while the native manager
@@ -52,7 +52,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
 
         _useCustomDrivers = useCustomDrivers;
         _updateAsync = updateAsync;
-        _driver = new JoystickManager(_useCustomDrivers, elementChangedCallback, attachedCallback, detachedCallback);
+        _joystickManager = new JoystickManager(_useCustomDrivers, elementChangedCallback, attachedCallback, detachedCallback);
 
         OpenManager();
     }
@@ -75,9 +75,9 @@ internal sealed class HidDeviceMonitor : IDisposable {
             ObjectInstanceTracker.Default.Unregister(_instanceTrackerHandle);
         }
 
-        if (_driver != null) {
-            _driver.Dispose();
-            _driver = null;
+        if (_joystickManager != null) {
+            _joystickManager.Dispose();
+            _joystickManager = null;
         }
 
         CloseManager();
@@ -94,18 +94,18 @@ internal sealed class HidDeviceMonitor : IDisposable {
     #region Refresh
 
     public int RefreshDeviceCount() {
-        _driver.RefreshJoysticks();
+        _joystickManager.RefreshJoysticks();
        
         return DeviceCount();
     }
 
     public int DeviceCount() {
         // Returns 0 after Dispose has cleared the driver.
-        return _driver != null ? _driver.JoystickCount : 0;
+        return _joystickManager != null ? _joystickManager.JoystickCount : 0;
     }
 
     public HidDevice[] GetDevices() {
-        return _driver.Joysticks ?? new HidDevice[0];
+        return _joystickManager.Joysticks ?? new HidDevice[0];
     }
 
     public void PollIfSynchronous() {
@@ -114,7 +114,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
     }
 
     public void Poll() {
-        _driver.UpdateAllJoystickValues();
+        _joystickManager.UpdateAllJoystickValues();
     }
 
     #endregion
@@ -219,18 +219,18 @@ internal sealed class HidDeviceMonitor : IDisposable {
 
     [MonoPInvokeCallback(typeof(DeviceMatchingCallback))]
     private static void OnDeviceMatching(nint inContext, int inResult, nint inSender, nint inIOHIDDeviceRef) {
-        HidDeviceMonitor driver;
+        HidDeviceMonitor monitor;
         // This fails once the monitor has been unregistered by Dispose, or for a handle this
         // tracker never issued. In both cases the event is dropped.
-        if(!ObjectInstanceTracker.Default.TryGetInstance<HidDeviceMonitor>((uint)inContext.ToInt32(), out driver))return;
-        driver._driver.RaiseJoystickAttached();
+        if(!ObjectInstanceTracker.Default.TryGetInstance<HidDeviceMonitor>((uint)inContext.ToInt32(), out monitor))return;
+        monitor._joystickManager.RaiseJoystickAttached();
     }
    
     [MonoPInvokeCallback(typeof(DeviceRemovalCallback))]
     private static void OnDeviceRemoval(nint inContext, int inResult, nint inSender, nint inIOHIDDeviceRef) {
-        HidDeviceMonitor driver;
-        if (!ObjectInstanceTracker.Default.TryGetInstance<HidDeviceMonitor>((uint)inContext.ToInt32(), out driver)) return;
-        driver._driver.RaiseJoystickDetached();
+        HidDeviceMonitor monitor;
+        if (!ObjectInstanceTracker.Default.TryGetInstance<HidDeviceMonitor>((uint)inContext.ToInt32(), out monitor)) return;
+        monitor._joystickManager.RaiseJoystickDetached();
     }
 
     private nint CreateDeviceMatchingDict(uint usagePage, uint usage) {

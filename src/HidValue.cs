@@ -12,7 +12,7 @@ internal struct HidValue {
     /// <summary>
     /// Returns the element cookie of the event.
     /// </summary>
-    public uint Length { get { return _cookie; } }
+    public uint Cookie { get { return _cookie; } }
 
     /// <summary>
     /// This will release an _eventRef.
@@ -40,7 +40,7 @@ internal struct HidValue {
         IntPtr element = Element;
         if(element != IntPtr.Zero) {
             try {
-                // The cookie is cached at attach time, so Length stays valid after Release.
+                // The cookie is cached at attach time, so Cookie stays valid after Release.
                 _cookie = (uint)HidNativeApi.WrapElementCookie(element);
             } catch {
                 // ignored

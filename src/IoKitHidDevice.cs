@@ -34,7 +34,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
   private InputReportListener inputReportListener;
   private HidOutputReportHandler outputReportHandler;
   private ControllerKind deviceKind;
-  public event Action<HidQueue> InputReportReceived;
+  public event Action<HidQueue> QueueValuesAvailable;
   public event Action ReportParsed;
   private bool disposed;
   private int deviceNumber = -1;
@@ -571,7 +571,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     return HidQueue.Create(this.deviceRef, depth);
   }
   private void OnQueueValue(HidQueue queue) {
-    var d = this.InputReportReceived;
+    var d = this.QueueValuesAvailable;
     if(d != null) d(queue);
   }
   private void OnInputReport(uint reportId, nint reportBuffer, int reportLength, double timestamp) {

@@ -107,36 +107,36 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
     /// Element type codes passed to the callback: 0 for X axis, 1 for Y axis, 2 for other axes, 3
     /// for POV, 4 for buttons. X and Y always pass index 0.
     /// </summary>
-    public void ElementValueChanged_XAxis(JoystickElement element, int elementId, int value) {
+    public void ElementValueChanged_XAxis(JoystickElement element, int stickIndex, int value) {
         if (elementChangedCallback != null) {
-            elementChangedCallback.Invoke(element, 0, elementId, 0, value);
+            elementChangedCallback.Invoke(element, 0, stickIndex, 0, value);
         }
     }
 
-    public void ElementValueChanged_YAxis(JoystickElement element, int elementId, int value) {
+    public void ElementValueChanged_YAxis(JoystickElement element, int stickIndex, int value) {
         if (elementChangedCallback != null) {
-            elementChangedCallback.Invoke(element, 1, elementId, 0, value);
+            elementChangedCallback.Invoke(element, 1, stickIndex, 0, value);
         }
     }
 
-    public void ElementValueChanged_OtherAxis(JoystickElement element, int elementId, int index, int value) {
+    public void ElementValueChanged_OtherAxis(JoystickElement element, int stickIndex, int axisIndex, int value) {
         if (elementChangedCallback != null) {
-            elementChangedCallback.Invoke(element, 2, elementId, index, value);
+            elementChangedCallback.Invoke(element, 2, stickIndex, axisIndex, value);
         }
     }
 
-    public void ElementValueChanged_Pov(JoystickElement element, int elementId, int index, int value) {
+    public void ElementValueChanged_Pov(JoystickElement element, int stickIndex, int povIndex, int value) {
         if (elementChangedCallback != null) {
-            elementChangedCallback.Invoke(element, 3, elementId, index, value);
+            elementChangedCallback.Invoke(element, 3, stickIndex, povIndex, value);
         }
     }
 
     /// <summary>
-    /// Buttons have no element id here, so 0 is passed in that slot.
+    /// Buttons have no stick index here, so 0 is passed in that slot.
     /// </summary>
-    public void ElementValueChanged_Button(JoystickElement element, int index, int value) {
+    public void ElementValueChanged_Button(JoystickElement element, int buttonIndex, int value) {
         if (elementChangedCallback != null) {
-            elementChangedCallback.Invoke(element, 4, 0, index, value);
+            elementChangedCallback.Invoke(element, 4, 0, buttonIndex, value);
         }
     }
 
