@@ -10,8 +10,8 @@ private const uint UsageGamePad = 5;
 private const uint UsageMultiAxisController = 8;
 
 private List<HidElementCollection>            sticks;
-private List<HidElement2>            buttons;
-private List<List<HidElement2>> logicalDevices;
+private List<IoKitHidElement>            buttons;
+private List<List<IoKitHidElement>> logicalDevices;
 private IJoystickElementListener             elementListener;
 private IPollableDevice                 forceFeedbackDevice;
 private bool isDisposed;
@@ -19,9 +19,9 @@ private FallbackJoystickFactory(IoKitHidDevice hidDevice) : base(hidDevice)
 {
 try
 {
-buttons = new List<HidElement2>();
+buttons = new List<IoKitHidElement>();
 sticks = new List<HidElementCollection>();
-logicalDevices = new List<List<HidElement2>>();
+logicalDevices = new List<List<IoKitHidElement>>();
 FindLogicalDevices();
 int numLogDevices = logicalDevices.Count;
 // An exception here is caught below. The partly built object is disposed, the exception is
@@ -33,7 +33,7 @@ throw new System.ArgumentOutOfRangeException("logicalDeviceNumber");
 }
 ParseElements(logicalDevices[IoKitDevice.LogicalDeviceIndex]);
 // Button indices passed to the listener follow usage order, not report order.
-buttons.Sort(HidElement2.CompareByUsage);
+buttons.Sort(IoKitHidElement.CompareByUsage);
 // Output elements are ordered with stick elements first, then the sorted buttons.
 IoKitDevice.SetOutputElements(CollectAllElements());
 IoKitDevice.QueueValuesAvailable += OnQueueValues;
@@ -56,7 +56,7 @@ public int LogicalDeviceCount { get {
 return logicalDevices.Count;
 }
 }
-public List<HidElement2> Buttons { get {
+public List<IoKitHidElement> Buttons { get {
 return buttons;
 }
 }
@@ -92,14 +92,14 @@ uint usage = currElement.Usage.UsageId;
 // logical devices. If none match, the constructor throws.
 if((usagePage == UsagePageGenericDesktop) && ((usage == UsageGamePad) || (usage == UsageJoystick) || (usage == UsageMultiAxisController)))
 {
-List<HidElement2> devices = new List<HidElement2>();
+List<IoKitHidElement> devices = new List<IoKitHidElement>();
 devices.Add(currElement);
 logicalDevices.Add(devices);
 }
 ++logElementIndex;
 }
 }
-private void ParseElements(List<HidElement2> elements)
+private void ParseElements(List<IoKitHidElement> elements)
 {
 // Each call builds its own stick, so every nested collection holding axes or hats becomes a
 // separate stick. Child sticks are added before the parent's own stick, while all levels share one
@@ -109,10 +109,10 @@ bool extractedDeviceInfo = false;
 int currLogElementIndex = 0;
 while(currLogElementIndex < elements.Count)
 {
-HidElement2 currReportElement = elements[currLogElementIndex];
+IoKitHidElement currReportElement = elements[currLogElementIndex];
 uint usagePage = currReportElement.Usage.UsagePage;
 uint usage = currReportElement.Usage.UsageId;
-List<HidElement2> children = currReportElement.Children;
+List<IoKitHidElement> children = currReportElement.Children;
 // An element with children is only recursed into and never classified itself. Leaf elements with
 // the Generic Desktop Pointer usage are skipped.
 if(children.Count > 0) ParseElements(children);
@@ -188,7 +188,7 @@ finally { ffDeviceRef = System.IntPtr.Zero; }
 }
 }
 }
-private int ScaleAxisValue(HidElement2 element, int value, bool positiveRange)
+private int ScaleAxisValue(IoKitHidElement element, int value, bool positiveRange)
 {
 value = element.AdjustWrappedValue(value);
 int outputMin, outputMax;
@@ -208,20 +208,20 @@ long dValue = element.MaxValue - element.MinValue;
 // axis maps 0 to -65536 and 255 to 65536, and a pressure button (positiveRange) maps 255 to 65536.
 return (int)(((value - element.MinValue) * dOutput) / dValue) + outputMin;
 }
-private int GetHatAngle(HidElement2 hatswitch, int value)
+private int GetHatAngle(IoKitHidElement hatswitch, int value)
 {
 int max = (int)hatswitch.MaxValue, min = (int)hatswitch.MinValue;
 if((value >= min) && (value <= max))
 return (360 * 100) / ((max - min) + 1) * (value - min); // Return angle in hundredths of a degree
 else return -1; // no direction
 }
-private bool FindXAxis(out int stickIndex, out HidElement2 element, uint cookie)
+private bool FindXAxis(out int stickIndex, out IoKitHidElement element, uint cookie)
 {
 stickIndex = 0;
 element = null;
 for(int i = 0; i < sticks.Count; i++)
 {
-HidElement2 xAxis = sticks[i].XAxis;
+IoKitHidElement xAxis = sticks[i].XAxis;
 if((xAxis != null) && (xAxis.Cookie == cookie))
 {
 stickIndex = i;
@@ -231,7 +231,7 @@ return true;
 }
 return false;
 }
-private bool FindYAxis(out int stickIndex, out HidElement2 element, uint cookie)
+private bool FindYAxis(out int stickIndex, out IoKitHidElement element, uint cookie)
 {
 stickIndex = 0;
 element = null;
@@ -247,7 +247,7 @@ return true;
 }
 return false;
 }
-private bool FindAxis(out int stickIndex, out int elementIndex, out HidElement2 element, uint cookie)
+private bool FindAxis(out int stickIndex, out int elementIndex, out IoKitHidElement element, uint cookie)
 {
 stickIndex = 0;
 elementIndex = 0;
@@ -257,7 +257,7 @@ for(int i = 0; i < sticks.Count; ++i)
 var stick = sticks[i];
 for(int j = 0; j < stick.OtherAxisCount; ++j)
 {
-HidElement2 axis = stick.GetOtherAxis(j);
+IoKitHidElement axis = stick.GetOtherAxis(j);
 if(axis != null)
 {
 if(axis.Cookie == cookie)
@@ -272,7 +272,7 @@ return true;
 }
 return false;
 }
-private bool FindHatswitch(out int stickIndex, out int elementIndex, out HidElement2 element, uint cookie)
+private bool FindHatswitch(out int stickIndex, out int elementIndex, out IoKitHidElement element, uint cookie)
 {
 stickIndex = 0;
 elementIndex = 0;
@@ -282,7 +282,7 @@ for(int i = 0; i < sticks.Count; ++i)
 var stick = sticks[i];
 for(int j = 0; j < stick.HatCount; ++j)
 {
-HidElement2 hatswitch = stick.GetHat(j);
+IoKitHidElement hatswitch = stick.GetHat(j);
 if((hatswitch != null) && (hatswitch.Cookie == cookie))
 {
 stickIndex = i;
@@ -294,9 +294,9 @@ return true;
 }
 return false;
 }
-private List<HidElement2> CollectAllElements()
+private List<IoKitHidElement> CollectAllElements()
 {
-List<HidElement2> output = new List<HidElement2>();
+List<IoKitHidElement> output = new List<IoKitHidElement>();
 for(int i = 0; i < sticks.Count; ++i)
 {
 output.AddRange(sticks[i].GetAllElements());
@@ -377,25 +377,25 @@ for(int stickIndex = 0; stickIndex < sticks.Count; ++stickIndex)
 var stick = sticks[stickIndex];
 if(stick.XAxis != null)
 {
-HidElement2 element = stick.XAxis;
+IoKitHidElement element = stick.XAxis;
 int value = ScaleAxisValue(element, IoKitDevice.ReadElementValue(element), false);
 elementListener.ElementValueChanged_XAxis(this, stickIndex, value);
 }
 if(stick.YAxis != null)
 {
-HidElement2 element = stick.YAxis;
+IoKitHidElement element = stick.YAxis;
 int value = ScaleAxisValue(element, IoKitDevice.ReadElementValue(element), false);
 elementListener.ElementValueChanged_YAxis(this, stickIndex, value);
 }
 for(int axisIndex = 0; axisIndex < stick.OtherAxisCount; ++axisIndex)
 {
-HidElement2 axis = stick.GetOtherAxis(axisIndex);
+IoKitHidElement axis = stick.GetOtherAxis(axisIndex);
 int axisValue = ScaleAxisValue(axis, IoKitDevice.ReadElementValue(axis), false);
 elementListener.ElementValueChanged_OtherAxis(this, stickIndex, axisIndex, axisValue);
 }
 for(int j = 0; j < stick.HatCount; ++j)
 {
-HidElement2 hatswitch = stick.GetHat(j);
+IoKitHidElement hatswitch = stick.GetHat(j);
 int hatswitchValue = GetHatAngle(hatswitch, IoKitDevice.ReadElementValue(hatswitch));
 elementListener.ElementValueChanged_Pov(this, stickIndex, j, hatswitchValue);
 }
@@ -404,7 +404,7 @@ elementListener.ElementValueChanged_Pov(this, stickIndex, j, hatswitchValue);
 public override bool IsButtonPressureSensitive(int index)
 {
 if((index < 0) || (index >= ButtonCount)) return false;
-return Buttons[index].IsSpecialUsage;
+return Buttons[index].HasUnsignedMax;
 }
 public override void Update(Rewired.UpdateLoopType updateLoop)
 {
@@ -488,7 +488,7 @@ int stickIndex;
 int elementIndex;
 // The lookup order sets the role, and only the first match is reported: a stick's X axis, its Y
 // axis, its other axes, its hats, and only then buttons.
-HidElement2 axis;
+IoKitHidElement axis;
 // Analog Axes
 if(FindXAxis(out stickIndex, out axis, cookie))
 {
@@ -514,7 +514,7 @@ else
 {
 // Buttons
 bool found = false;
-HidElement2 button = null;
+IoKitHidElement button = null;
 int buttonIndex = 0;
 for(; buttonIndex < buttons.Count; buttonIndex++)
 {
@@ -527,7 +527,7 @@ break;
 }
 if(found)
 {
-if(button.IsSpecialUsage)
+if(button.HasUnsignedMax)
 {
 // A pressure-sensitive button reports a scaled 0..65536 value. A digital button reports 1 for any
 // raw value above 0.

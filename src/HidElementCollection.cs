@@ -9,17 +9,17 @@ internal sealed class HidElementCollection {
 	private const ushort xUsageId = 0x30;
 	private const ushort yUsageId = 0x31;
 
-	private HidElement2 xAxis;
-	private HidElement2 yAxis;
+	private IoKitHidElement xAxis;
+	private IoKitHidElement yAxis;
 
-	private List<HidElement2> otherAxes;
-	private List<HidElement2> hats;
+	private List<IoKitHidElement> otherAxes;
+	private List<IoKitHidElement> hats;
 	
 	public HidElementCollection() {
 		xAxis = null;
 		yAxis = null;
-		otherAxes = new List<HidElement2>();
-		hats = new List<HidElement2>();
+		otherAxes = new List<IoKitHidElement>();
+		hats = new List<IoKitHidElement>();
 	}
 
 	~HidElementCollection() {
@@ -37,7 +37,7 @@ internal sealed class HidElementCollection {
 	}
 
 	// Returns true if the element is handled, otherwise false
-	public bool TryAddElement(HidElement2 element) {
+	public bool TryAddElement(IoKitHidElement element) {
 		var elementUsage = element.Usage;
 		ushort usagePage = elementUsage.UsagePage;
 		if(!HidUsagePages.IsKnownUsagePage(usagePage)) return false; // invalid usage
@@ -84,8 +84,8 @@ internal sealed class HidElementCollection {
 	/// <summary>
 	/// The order is X, Y, other axes, then hats. Callers index into this result.
 	/// </summary>
-	public List<HidElement2> GetAllElements() {
-		var elements = new List<HidElement2>();
+	public List<IoKitHidElement> GetAllElements() {
+		var elements = new List<IoKitHidElement>();
 		if(xAxis != null) elements.Add(xAxis);
 		if(yAxis != null) elements.Add(yAxis);
 
@@ -105,16 +105,16 @@ internal sealed class HidElementCollection {
 	}
 
 	// X Axis
-	public HidElement2 XAxis { get { return xAxis; } }
+	public IoKitHidElement XAxis { get { return xAxis; } }
 
 	// Y Axis
-	public HidElement2 YAxis { get { return yAxis; } }
+	public IoKitHidElement YAxis { get { return yAxis; } }
 
 	// Count of axes in 'otherAxes'
 	public int OtherAxisCount { get { return otherAxes.Count; } }
 
 	// Get axis from 'otherAxes'
-	public HidElement2 GetOtherAxis(int index) {
+	public IoKitHidElement GetOtherAxis(int index) {
 		return otherAxes[index];
 	}
 
@@ -125,7 +125,7 @@ internal sealed class HidElementCollection {
 	public int HatCount { get { return hats.Count; } }
 
 	// Get element from 'hats'
-	public HidElement2 GetHat(int index) {
+	public IoKitHidElement GetHat(int index) {
 		return hats[index];
 	}
 

@@ -54,7 +54,7 @@ internal sealed class HidQueue : IDisposable {
 		get { return registered; }
 	}
 
-	public void AddElement(HidElement2 element) {
+	public void AddElement(IoKitHidElement element) {
 		if (element == null) return;
 		if (element.ElementRef == IntPtr.Zero) return;
 		try {
@@ -63,11 +63,11 @@ internal sealed class HidQueue : IDisposable {
 		} catch { }
 	}
 	
-	public void AddElements(List<HidElement2> elements) {
+	public void AddElements(List<IoKitHidElement> elements) {
 		AddElements(elements, false);
 	}
 
-	public void AddElements(List<HidElement2> elements, bool recursive) {
+	public void AddElements(List<IoKitHidElement> elements, bool recursive) {
 		if (elements == null) return;
 		int count = elements.Count;
 		for (int i = 0; i < count; i++) {

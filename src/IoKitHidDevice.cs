@@ -15,14 +15,14 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
   private Dictionary<string, object> properties;
   private nint auxiliaryRef;
   private HidUsage usage;
-  private List<HidElement2> elements;
-  private Dictionary<uint, HidElement2> elementsByCookie;
+  private List<IoKitHidElement> elements;
+  private Dictionary<uint, IoKitHidElement> elementsByCookie;
   private bool reportsEnabled = false;
   private HidQueue inputReader;
   private int pendingWriteCount = 0;
   private readonly int logicalDeviceIndex;
   private int elementCount;
-  private List<HidElement2> outputElements;
+  private List<IoKitHidElement> outputElements;
   private OperationMode mode = OperationMode.Reader;
   private bool isOpen = false;
   private bool isListening = false;
@@ -145,12 +145,12 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
       return v;
     }
   }
-  public List<HidElement2> Elements {
+  public List<IoKitHidElement> Elements {
     get {
       return this.elements;
     }
   }
-  public HidElement2 GetElement(uint cookie) {
+  public IoKitHidElement GetElement(uint cookie) {
     return CollectionTools.GetDictionaryValueSafe(this.elementsByCookie, cookie);
   }
   public HidUsage Usage {
@@ -206,7 +206,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
       return this.deviceNumber;
     }
   }
-  public int ReadElementValue(HidElement2 element) {
+  public int ReadElementValue(IoKitHidElement element) {
     if (element == null) return 0;
     try {
       IntPtr value;
@@ -216,7 +216,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
       return 0;
     }
   }
-  public void SetOutputElements(List<HidElement2> elements) {
+  public void SetOutputElements(List<IoKitHidElement> elements) {
     this.outputElements = elements;
   }
   public void RefreshInputReader() {
@@ -410,7 +410,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
       CoreFoundationApi.CFRelease(arrayRef);
       List<object> allElements = HidDeviceDescriptor.BuildElementList(elementRefs, true);
       if (allElements == null) throw new Exception("No elements found in device.");
-      this.elements = HidElement2.CreateChildren(allElements);
+      this.elements = IoKitHidElement.CreateChildren(allElements);
       this.elementCount = this.elements.Count;
       // These direct casts throw if the primary usage properties are missing or not longs, and the
       // catch then makes the whole load fail.
@@ -419,7 +419,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
       // Primary usage of the device
       this.usage = new HidUsage(primaryUsagePage, primaryUsage);
       // Cache elements by cookie
-      this.elementsByCookie = new Dictionary<uint, HidElement2>();
+      this.elementsByCookie = new Dictionary<uint, IoKitHidElement>();
       this.CacheElementsByCookie(this.elements);
       success = true;
     } catch (Exception ex) {
@@ -434,7 +434,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
   /// Recurses through children so every element in the tree, not only the top level, is found by
   /// cookie; a repeated cookie keeps the last element seen.
   /// </summary>
-  private void CacheElementsByCookie(List<HidElement2> list) {
+  private void CacheElementsByCookie(List<IoKitHidElement> list) {
     int i = 0;
     while (i < list.Count) {
       var element = list[i];

@@ -303,7 +303,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
             bool anyHasElements = false;
             List<IoKitHidDevice> logicalDevices = new List<IoKitHidDevice>();
             for (int i = 0; i < device.ElementCount; i++) {
-                HidElement2 element = device.Elements[i];
+                IoKitHidElement element = device.Elements[i];
                 if (element.Usage.UsagePage != usagePage || element.Usage.UsageId != usage) {
                     continue;
                 }

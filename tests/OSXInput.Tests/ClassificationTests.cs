@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Xunit;
 
 // Element classification: dictionaries shaped as HidDeviceDescriptor.BuildElementList makes them,
-// wrapped by HidElement2 and sorted by HidElementCollection.
+// wrapped by IoKitHidElement and sorted by HidElementCollection.
 public class ClassificationTests {
     private static uint nextCookie = 1;
 
@@ -20,10 +20,10 @@ public class ClassificationTests {
             Element(1, 0x31, 0, 255, 8), Element(1, 0x30, 0, 255, 8), Element(1, 0x32, 0, 65535, 16),
             Element(1, 0x39, 0, 7, 4), Element(9, 1, 0, 1, 1),
         };
-        HidElement2 pad = HidElement2.CreateChildren(new List<object> { collection })[0];
+        IoKitHidElement pad = IoKitHidElement.CreateChildren(new List<object> { collection })[0];
         var stick = new HidElementCollection();
-        var rejected = new List<HidElement2>();
-        foreach (HidElement2 element in pad.Children) {
+        var rejected = new List<IoKitHidElement>();
+        foreach (IoKitHidElement element in pad.Children) {
             if (!stick.TryAddElement(element)) rejected.Add(element);
         }
 
@@ -33,29 +33,29 @@ public class ClassificationTests {
         Assert.Equal(0x32, stick.GetOtherAxis(0).Usage.UsageId);
         Assert.Equal(1, stick.HatCount);
         Assert.Equal(3, stick.AxisCount);
-        HidElement2 button = Assert.Single(rejected);
+        IoKitHidElement button = Assert.Single(rejected);
         Assert.True(HidUsagePages.IsButtonUsage(button.Usage.UsagePage, button.Usage.UsageId));
     }
 
     [Fact]
     public void AReversedAxisRangeIsReplacedByTheFullSpanOfItsBits() {
-        var axis = new HidElement2(Element(1, 0x30, 255, 0, 8));
+        var axis = new IoKitHidElement(Element(1, 0x30, 255, 0, 8));
         Assert.True(axis.HasFixedRange);
         Assert.Equal(0, axis.MinValue);
         Assert.Equal(255, axis.MaxValue);
         Assert.Equal(255, axis.AdjustWrappedValue(-1));
 
-        var sane = new HidElement2(Element(1, 0x31, -127, 127, 8));
+        var sane = new IoKitHidElement(Element(1, 0x31, -127, 127, 8));
         Assert.Equal(-127, sane.MinValue);
         Assert.Equal(-1, sane.AdjustWrappedValue(-1));
     }
 
     [Fact]
     public void AMultiBitButtonIsPressureSensitiveAndNotAnAxis() {
-        var pressure = new HidElement2(Element(9, 2, 0, 255, 8));
-        Assert.True(pressure.IsSpecialUsage);
+        var pressure = new IoKitHidElement(Element(9, 2, 0, 255, 8));
+        Assert.True(pressure.HasUnsignedMax);
         Assert.False(pressure.HasFixedRange);
-        Assert.False(new HidElement2(Element(9, 3, 0, 1, 1)).IsSpecialUsage);
+        Assert.False(new IoKitHidElement(Element(9, 3, 0, 1, 1)).HasUnsignedMax);
         Assert.False(new HidElementCollection().TryAddElement(pressure));
     }
 }

@@ -4,15 +4,15 @@ using System.Collections.Generic; // Needed for Dictionary and List
 /// <summary>
 /// Defines a HID element.
 /// </summary>
-internal sealed class HidElement2 {
+internal sealed class IoKitHidElement {
 
     public const string ElementRefPtrKey = "ElementRefPtr";
 
     readonly Dictionary<string, object> _properties;
 
-    readonly HidUsage _usages;
+    readonly HidUsage _usage;
 
-    readonly List<HidElement2> _childElements;
+    readonly List<IoKitHidElement> _childElements;
 
     readonly System.IntPtr _elementRef;
 
@@ -21,10 +21,10 @@ internal sealed class HidElement2 {
     long _axisMin;
     long _axisMax;
     bool _wrapsNegative;
-    readonly int _bitShiftMask;
+    readonly int _rangeSize;
     readonly uint _bitSize;
 
-    public string UsageDescription { get { return _usages.FullDescription; } }
+    public string UsageDescription { get { return _usage.FullDescription; } }
 
     public uint Cookie {
         get {
@@ -34,9 +34,9 @@ internal sealed class HidElement2 {
         }
     }
 
-    public HidUsage Usage { get { return _usages; } }
+    public HidUsage Usage { get { return _usage; } }
 
-    public List<HidElement2> Children { get { return _childElements; } }
+    public List<IoKitHidElement> Children { get { return _childElements; } }
 
     /// <summary>
     /// The element's name.
@@ -86,14 +86,14 @@ internal sealed class HidElement2 {
     public System.IntPtr ElementRef { get { return _elementRef; } }
 
     public bool HasFixedRange { get { return _isAxis; } }
-    public bool IsSpecialUsage { get { return _unsignedMax; } }
+    public bool HasUnsignedMax { get { return _unsignedMax; } }
 
-    public HidElement2(Dictionary<string, object> properties) {
+    public IoKitHidElement(Dictionary<string, object> properties) {
         _properties = properties;
 
-        uint usage = Rewired.Utils.CollectionTools.GetDictionaryValueSafe<uint>(_properties, "UsagePage");
-        uint nextUsage = Rewired.Utils.CollectionTools.GetDictionaryValueSafe<uint>(_properties, "Usage");
-        _usages = new HidUsage((ushort)usage, (ushort)nextUsage);
+        uint usagePage = Rewired.Utils.CollectionTools.GetDictionaryValueSafe<uint>(_properties, "UsagePage");
+        uint usageId = Rewired.Utils.CollectionTools.GetDictionaryValueSafe<uint>(_properties, "Usage");
+        _usage = new HidUsage((ushort)usagePage, (ushort)usageId);
 
         if(properties.ContainsKey(ElementRefPtrKey)) {
             System.IntPtr elementRef = (System.IntPtr)properties[ElementRefPtrKey];
@@ -106,7 +106,7 @@ internal sealed class HidElement2 {
             List<object> childElements = (List<object>)_properties["Elements"];
             _childElements = CreateChildren(childElements);
         } else {
-            _childElements = new List<HidElement2>();
+            _childElements = new List<IoKitHidElement>();
         }
 
         // Read once here because the constructor steps below rely on it; throws if "ReportSize" is
@@ -115,28 +115,28 @@ internal sealed class HidElement2 {
         if(_bitSize > 0 && _bitSize < 32) {
             // Holds 2^bitSize, e.g. 256 for an 8-bit element; left at 0 when the size is 0 or 32
             // and above, so a shift never overflows int.
-            _bitShiftMask = 1 << (int)_bitSize;
+            _rangeSize = 1 << (int)_bitSize;
         }
 
         // SPECIAL: Certain usages report an improperly set range. These need special treatment.
         bool unsignedMax;
-        if(IsButtonAxisOrIgnored((ushort)usage, (ushort)nextUsage, out unsignedMax)) {
-            // Must run after _bitShiftMask is set, because the repaired range is built from it.
+        if(NeedsRangeRepair((ushort)usagePage, (ushort)usageId, out unsignedMax)) {
+            // Must run after _rangeSize is set, because the repaired range is built from it.
             // _isAxis and _unsignedMax are still false while this runs, so MinValue and MaxValue
             // read the reported "Min" and "Max" here.
             FixMaxMin();
             _unsignedMax = unsignedMax;
             // Only forced-range usages get HasFixedRange; unsigned-max usages keep the repaired
-            // range through IsSpecialUsage instead.
+            // range through HasUnsignedMax instead.
             if(!_unsignedMax) _isAxis = true;
         }
     }
 
-    public static List<HidElement2> CreateChildren(List<object> elements) {
-        List<HidElement2> childElements = new List<HidElement2>();
+    public static List<IoKitHidElement> CreateChildren(List<object> elements) {
+        List<IoKitHidElement> childElements = new List<IoKitHidElement>();
         for(int i = 0; i < elements.Count; i++) {
             Dictionary<string, object> properties = (Dictionary<string, object>)elements[i];
-            HidElement2 element = new HidElement2(properties);
+            IoKitHidElement element = new IoKitHidElement(properties);
             childElements.Add(element);
         }
         return childElements;
@@ -148,7 +148,7 @@ internal sealed class HidElement2 {
     public int AdjustWrappedValue(int value) {
         // Undoes a sign extension on elements whose range was repaired, e.g. an 8-bit value read
         // as -1 becomes 255.
-        if(_wrapsNegative && value < 0) value += _bitShiftMask;
+        if(_wrapsNegative && value < 0) value += _rangeSize;
         return value;
     }
 
@@ -159,8 +159,8 @@ internal sealed class HidElement2 {
         string s = string.Empty;
         s += label + ":\n";
         s += prefix + "DDHidElement:\n";
-        s += prefix + "usagePage = " + _usages.UsagePage + "\n";
-        s += prefix + "usage = " + _usages.UsageName + "\n";
+        s += prefix + "usagePage = " + _usage.UsagePage + "\n";
+        s += prefix + "usage = " + _usage.UsageName + "\n";
         s += prefix + "cookie = " + Cookie + "\n";
         s += prefix + "name = " + Name + "\n";
         s += prefix + "hasNullState = " + HasNullState + "\n";
@@ -173,9 +173,9 @@ internal sealed class HidElement2 {
         s += prefix + "elementRef = " + ElementRef + "\n";
         s += prefix + "bitSize = " + BitSize + "\n";
         // Prints 2^bitSize, not the unsignedMax flag.
-        s += prefix + "unsignedMax = " + _bitShiftMask + "\n";
+        s += prefix + "unsignedMax = " + _rangeSize + "\n";
         int index = 0;
-        foreach(HidElement2 childElement in _childElements) {
+        foreach(IoKitHidElement childElement in _childElements) {
             // Children get a deeper indent so the tree structure shows in the text.
             s += childElement.Describe(prefix + "Child element [" + index + "]", prefix + "    ");
             index++;
@@ -186,8 +186,8 @@ internal sealed class HidElement2 {
     public override string ToString() {
         string s = string.Empty;
         s += "DDHidElement:\n";
-        s += "usagePage = " + _usages.UsagePage + "\n";
-        s += "usage = " + _usages.UsageName + "\n";
+        s += "usagePage = " + _usage.UsagePage + "\n";
+        s += "usage = " + _usage.UsageName + "\n";
         s += "cookie = " + Cookie + "\n";
         s += "name = " + Name + "\n";
         s += "hasNullState = " + HasNullState + "\n";
@@ -199,24 +199,24 @@ internal sealed class HidElement2 {
         s += "minValue = " + MinValue + "\n";
         s += "elementRef = " + ElementRef + "\n";
         s += "bitSize = " + BitSize + "\n";
-        s += "unsignedMax = " + _bitShiftMask + "\n";
-        foreach(HidElement2 childElement in _childElements) {
+        s += "unsignedMax = " + _rangeSize + "\n";
+        foreach(IoKitHidElement childElement in _childElements) {
             s += "\n" + childElement.ToString();
         }
         return s;
     }
 
-    bool IsButtonAxisOrIgnored(ushort usagePage, ushort nextUsage, out bool unsignedMax) {
+    bool NeedsRangeRepair(ushort usagePage, ushort usageId, out bool unsignedMax) {
         unsignedMax = false;
-        if(HidUsagePages.IsForcedRangeUsage(usagePage, nextUsage)) return true;
-        return CheckUnsignedMax(usagePage, nextUsage, out unsignedMax);
+        if(HidUsagePages.IsForcedRangeUsage(usagePage, usageId)) return true;
+        return CheckUnsignedMax(usagePage, usageId, out unsignedMax);
     }
 
-    bool CheckUnsignedMax(ushort usagePage, ushort nextUsage, out bool unsignedMax) {
+    bool CheckUnsignedMax(ushort usagePage, ushort usageId, out bool unsignedMax) {
         unsignedMax = false;
         // Single-bit elements never count as unsigned-max, so their reported range is kept.
         if(_bitSize <= 1) return false;
-        unsignedMax = HidUsagePages.IsUnsignedMaxUsage(_usages.UsagePage, _usages.UsageId);
+        unsignedMax = HidUsagePages.IsUnsignedMaxUsage(_usage.UsagePage, _usage.UsageId);
         return unsignedMax;
     }
 
@@ -227,10 +227,10 @@ internal sealed class HidElement2 {
         if(MinValue > MaxValue || MaxValue - MinValue < 2) {
             if(BitSize > 1 && BitSize < 32) {
                 _axisMin = 0;
-                _axisMax = _bitShiftMask - 1;
+                _axisMax = _rangeSize - 1;
             } else {
                 _axisMin = 0;
-                // Used when the size is 1 bit or 32 bits and above, where _bitShiftMask gives no
+                // Used when the size is 1 bit or 32 bits and above, where _rangeSize gives no
                 // usable span.
                 _axisMax = 65535;
             }
@@ -241,17 +241,17 @@ internal sealed class HidElement2 {
         }
     }
 
-    public static int CompareByUsage(HidElement2 x, HidElement2 y) {
-        uint xPage = x._usages.UsagePage;
-        uint xUsage = x._usages.UsageId;
-        uint yPage = y._usages.UsagePage;
+    public static int CompareByUsage(IoKitHidElement x, IoKitHidElement y) {
+        uint xPage = x._usage.UsagePage;
+        uint xUsage = x._usage.UsageId;
+        uint yPage = y._usage.UsagePage;
 
         // Orders by usage page first and by usage ID only when pages are equal; suitable as a
         // Comparison for List.Sort.
         if(xPage < yPage) return -1;
         if(xPage > yPage) return 1;
 
-        uint yUsage = y._usages.UsageId;
+        uint yUsage = y._usage.UsageId;
         if(xUsage < yUsage) return -1;
         if(xUsage > yUsage) return 1;
 
