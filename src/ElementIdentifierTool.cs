@@ -44,7 +44,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             Device = joy;
             // StickCount is nonzero only for Fallback devices. For any other device Sticks stays
             // null, and SetElementValue rejects every stickIndex except for buttons, which carry none.
-            StickCount = joy.DeviceType == ToggleState.Hid ? ((FallbackJoystickFactory)joy).StickCount : 0;
+            StickCount = joy.DeviceType == JoystickDeviceType.Hid ? ((FallbackJoystickFactory)joy).StickCount : 0;
             this.AxisCount = joy.TotalStickAxisCount;
             this.HatCount = joy.TotalStickHatCount;
             this.ButtonCount = joy.ButtonCount;
@@ -60,7 +60,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             // and 2 hats give 12 + 16 = 28.
             this.StateSize = ((this.ButtonCount) + (this.HatCount * 8));
 
-            if (StickCount > 0 && joy.DeviceType == ToggleState.Hid) {
+            if (StickCount > 0 && joy.DeviceType == JoystickDeviceType.Hid) {
                 this.Sticks = new StickData[StickCount];
                 for (int i = 0; i < StickCount; i++) {
                     this.Sticks[i] = new StickData(((FallbackJoystickFactory)joy).GetStick(i));
@@ -246,7 +246,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
         AddLine("Serial Number", entry.Device.SerialNumber);
 
         this.text += "\n";
-        if (entry.Device.DeviceType == ToggleState.Hid) AddLine("Stick Count", ((FallbackJoystickFactory)entry.Device).StickCount);
+        if (entry.Device.DeviceType == JoystickDeviceType.Hid) AddLine("Stick Count", ((FallbackJoystickFactory)entry.Device).StickCount);
         AddLine("Axis Count", entry.Device.TotalStickAxisCount);
         AddLine("Button Count", entry.Device.ButtonCount);
         AddLine("Hat Count", entry.Device.TotalStickHatCount);
@@ -254,7 +254,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
         this.text += "\n";
         // Fallback devices show the values cached from element callbacks. HID devices are read
         // directly from the device every frame.
-        if (entry.Device.DeviceType == ToggleState.Hid) {
+        if (entry.Device.DeviceType == JoystickDeviceType.Hid) {
             int stickCount = ((FallbackJoystickFactory)entry.Device).StickCount;
             for (int stickIndex = 0; stickIndex < stickCount; stickIndex++) {
                 JoystickEntry.StickData stick = entry.Sticks[stickIndex];
@@ -266,7 +266,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
                 label = stickLabel + " Hat ";
                 for (int hatIndex = 0; hatIndex < stick.HatCount; hatIndex++) AddLine(label + hatIndex, stick.Hats[hatIndex]);
             }
-        } else if (entry.Device.DeviceType == ToggleState.Native) {
+        } else if (entry.Device.DeviceType == JoystickDeviceType.Native) {
             HidJoystickFactory hidDevice = (HidJoystickFactory)entry.Device;
             for (int axisIndex = 0; axisIndex < entry.Device.TotalStickAxisCount; axisIndex++) {
                 AddLine(" Axis " + axisIndex + ":", hidDevice.GetAxisValue(axisIndex) + " (" + hidDevice.GetAxisRawValue(axisIndex) + ")");

@@ -412,9 +412,9 @@ base.Update(updateLoop);
 // Send FF values on update
 if(forceFeedbackDevice != null) forceFeedbackDevice.Update();
 }
-public override ToggleState DeviceType
+public override JoystickDeviceType DeviceType
 {
-get { return ToggleState.Hid; }
+get { return JoystickDeviceType.Hid; }
 }
 public override Rewired.InputSource InputSource
 {

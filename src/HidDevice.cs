@@ -17,7 +17,7 @@ internal abstract class HidDevice : IDisposable, IHidDevice, JoystickElement {
 
     protected IoKitHidDevice IoKitDevice { get { return this.ioKitDevice; } }
 
-    public abstract ToggleState DeviceType { get; }
+    public abstract JoystickDeviceType DeviceType { get; }
     public abstract Rewired.InputSource InputSource { get; }
     public abstract int ButtonCount { get; }
     /// <summary>
@@ -93,7 +93,7 @@ internal abstract class HidDevice : IDisposable, IHidDevice, JoystickElement {
     // JoystickElement
 
     public int JoystickId { get { return this.SystemId; } }
-    public ToggleState State { get { return this.DeviceType; } }
+    public JoystickDeviceType State { get { return this.DeviceType; } }
     public Rewired.InputSource Source { get { return this.InputSource; } }
     public int AxisCount { get { return this.TotalStickAxisCount; } }
     public int PovCount { get { return this.TotalStickHatCount; } }

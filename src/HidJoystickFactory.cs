@@ -27,7 +27,7 @@ internal sealed class HidJoystickFactory : HidDevice {
 		}
 	}
 
-	public override ToggleState DeviceType { get { return ToggleState.Native; } }
+	public override JoystickDeviceType DeviceType { get { return JoystickDeviceType.Native; } }
 	public override Rewired.InputSource InputSource { get { return Rewired.InputSource.InternalDriver; } }
 	public override int ButtonCount { get { return driver.ButtonCount; } }
 	public override int TotalStickAxisCount { get { return driver.AxisCount; } }

@@ -859,7 +859,7 @@ internal class JoystickSetup : PlatformInputManager {
 			this.wakeSystem = wakeSystemDelegate;
 
 			// Save info
-			this.stickCount = joystick.DeviceType == ToggleState.Hid ? ((object)joystick as FallbackJoystickFactory).StickCount : 0;
+			this.stickCount = joystick.DeviceType == JoystickDeviceType.Hid ? ((object)joystick as FallbackJoystickFactory).StickCount : 0;
 			// axisCount and buttonCount start as the raw device counts. LoadHardwareMap then
 			// replaces them with the map's counts, so the hardware* copies below must be taken
 			// before that call to keep the raw values.
@@ -887,7 +887,7 @@ internal class JoystickSetup : PlatformInputManager {
 			this.sticks = new StickState[this.stickCount];
 
 			switch(joystick.DeviceType) {
-				case ToggleState.Hid:
+				case JoystickDeviceType.Hid:
 
 					int i;
 
@@ -903,7 +903,7 @@ internal class JoystickSetup : PlatformInputManager {
 					break;
 
 				// Native values are pulled each frame by UpdateNativeValues.
-				case ToggleState.Native:
+				case JoystickDeviceType.Native:
 					this.hardwareAxisValues = new float[this.hardwareAxisCount];
 					this.hardwareHatValues = new int[this.hardwareHatCount];
 					break;
@@ -1080,7 +1080,7 @@ internal class JoystickSetup : PlatformInputManager {
 
 			this.rawJoystick.Update();
 
-			if(this.rawJoystick.DeviceType == ToggleState.Native) {
+			if(this.rawJoystick.DeviceType == JoystickDeviceType.Native) {
 				this.UpdateNativeValues();
 			}
 

@@ -50,18 +50,18 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
         // stacking a new one beside it.
         ReleaseEffect();
         EffectParameters eff = new EffectParameters();
-        EffectPayload periodic = new EffectPayload();
+        FFConstantForce constantForce = new FFConstantForce();
         eff.Size = (uint)Marshal.SizeOf(eff);
         // All bits set in this field of the effect parameters.
         eff.Duration = 0xFFFFFFFF;
         // Only the first motor's strength sizes the effect; other motors' values are stored but
         // never read here. Strength 0.75 becomes 7500 on a 0..10000 scale, and the clamp keeps
         // float rounding inside that range.
-        periodic.Magnitude = MathTools.Clamp((int)(values[0] * 10000.0f), 0, 10000);
+        constantForce.Magnitude = MathTools.Clamp((int)(values[0] * 10000.0f), 0, 10000);
         // The payload is pinned so the native call reads it at a fixed address; the handle is
         // freed in the finally block once the effect has been created or has failed.
-        var dvcHandle = GCHandle.Alloc(periodic, GCHandleType.Pinned);
-        eff.TypeSpecificParams = dvcHandle.AddrOfPinnedObject();
+        var forceHandle = GCHandle.Alloc(constantForce, GCHandleType.Pinned);
+        eff.TypeSpecificParams = forceHandle.AddrOfPinnedObject();
         try {
             // Both a nonzero result and a zero effect handle count as failure, and either one goes
             // through the catch that releases any partial effect.
@@ -75,8 +75,8 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
             return;
         }
         finally {
-            GC.KeepAlive(dvcHandle);
-            dvcHandle.Free();
+            GC.KeepAlive(forceHandle);
+            forceHandle.Free();
         }
         DownloadEffect();
         // Plays the newly downloaded effect once with default start flags.

@@ -17,7 +17,7 @@ internal static class CoreFoundationInterop
 /// <summary>
 /// Off is zero, so a defaulted value reads as Off.
 /// </summary>
-internal enum ToggleState
+internal enum JoystickDeviceType
 {
 	Off,
 	On,
@@ -38,7 +38,7 @@ internal interface IForceFeedbackDevice
 	void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors);
 	void StopVibration();
 }
-internal struct NativeReportLayout
+internal struct FFEnvelope
 {
 	public uint Size;
 	public uint AttackLevel;
@@ -78,7 +78,7 @@ internal static class HidConstants
 	/// This block is embedded by value in DeviceCapabilities, so its four bytes must keep this
 	/// order and count.
 	/// </summary>
-	internal struct FourByteBlock
+	internal struct VersionNumber
 	{
 		private byte majorRevision;
 
@@ -137,7 +137,7 @@ internal interface IHidDevice
 
 	void Dispose();
 }
-internal enum PollMode : uint
+internal enum FFDeviceSubType : uint
 {
 	Kinesthetic = 1u,
 	Vibration = 2u
@@ -148,7 +148,7 @@ internal enum ControllerKind
 	GamePad = 1,
 	StreamingGamePad = 2
 }
-internal struct JoystickAxisSample
+internal struct FFCondition
 {
 	public int Offset;
 
@@ -191,14 +191,14 @@ internal enum EffectStartFlags : uint
 	/// </summary>
 	NoDownload = 2147483648u
 }
-internal struct EffectPayload
+internal struct FFConstantForce
 {
 	public int Magnitude;
 }
 /// <summary>
 /// ForceData is pointer-sized, so the struct size differs between 32-bit and 64-bit processes.
 /// </summary>
-internal struct NativeVersionBlock
+internal struct FFCustomForce
 {
 	public uint ChannelCount;
 
@@ -208,7 +208,7 @@ internal struct NativeVersionBlock
 
 	public IntPtr ForceData;
 }
-internal struct HidReportValue
+internal struct FFPeriodic
 {
 	public uint Magnitude;
 
@@ -264,13 +264,13 @@ internal struct EffectParameters
 /// </summary>
 internal struct DeviceCapabilities
 {
-	public HidConstants.FourByteBlock SpecVersion;
+	public HidConstants.VersionNumber SpecVersion;
 
-	public HidElementFlags SupportedEffects;
+	public FFEffectTypeFlags SupportedEffects;
 
-	public HidElementFlags EmulatedEffects;
+	public FFEffectTypeFlags EmulatedEffects;
 
-	public PollMode SubType;
+	public FFDeviceSubType SubType;
 
 	public uint AxisCount;
 
@@ -285,16 +285,16 @@ internal struct DeviceCapabilities
 
 	public uint PlaybackCapacity;
 
-	public HidConstants.FourByteBlock FirmwareVersion;
+	public HidConstants.VersionNumber FirmwareVersion;
 
-	public HidConstants.FourByteBlock HardwareVersion;
+	public HidConstants.VersionNumber HardwareVersion;
 
-	public HidConstants.FourByteBlock DriverVersion;
+	public HidConstants.VersionNumber DriverVersion;
 }
 /// <summary>
 /// Each effect type owns one bit, so SupportedEffects and EmulatedEffects can hold any combination.
 /// </summary>
-internal enum HidElementFlags : uint
+internal enum FFEffectTypeFlags : uint
 {
 	ConstantForce = 1u,
 	RampForce = 2u,
@@ -338,13 +338,13 @@ internal enum FFEffectParameterFlags : uint
 	NoDownload = 0x80000000u,
 	All = uint.MaxValue
 }
-internal enum PowerLevelFlags : uint
+internal enum FFCoordinateSystemFlags : uint
 {
 	Cartesian = 0x10u,
 	Polar = 0x20u,
 	Spherical = 0x40u
 }
-internal enum InputCapabilityFlags : uint
+internal enum FFStateFlags : uint
 {
 	Empty = 1u,
 	Stopped = 2u,
@@ -395,7 +395,7 @@ internal interface JoystickElement : IHidDevice
 {
 	int JoystickId { get; }
 
-	ToggleState State { get; }
+	JoystickDeviceType State { get; }
 
 	InputSource Source { get; }
 
