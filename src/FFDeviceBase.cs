@@ -4,16 +4,16 @@ internal abstract class FFDeviceBase : IDisposable, IPollableDevice
 {
     protected IntPtr deviceHandle;
     protected DeviceCapabilities caps;
-    protected IntPtr auxHandle;
-    protected float[] values;
+    protected IntPtr effectHandle;
+    protected float[] motorLevels;
     protected bool dirty;
     private bool disposed;
     protected bool HasDevice { get { return deviceHandle != IntPtr.Zero; } }
-    protected bool HasAuxHandle { get { return auxHandle != IntPtr.Zero; } }
-    public int ValueCount { get { return (int)caps.AxisCount; } }
+    protected bool HasEffect { get { return effectHandle != IntPtr.Zero; } }
+    public int MotorCount { get { return (int)caps.AxisCount; } }
     public FFDeviceBase(IntPtr deviceRef, DeviceCapabilities capabilities)
     {
-        deviceHandle = deviceRef; caps = capabilities; values = new float[(int)capabilities.AxisCount];
+        deviceHandle = deviceRef; caps = capabilities; motorLevels = new float[(int)capabilities.AxisCount];
     }
     public virtual void Update()
     {

@@ -457,7 +457,7 @@ public override int ForceFeedbackMotorCount
 {
 get
 {
-return (forceFeedbackDevice == null) ? 0 : forceFeedbackDevice.ValueCount;
+return (forceFeedbackDevice == null) ? 0 : forceFeedbackDevice.MotorCount;
 }
 }
 public override bool HasForceFeedback

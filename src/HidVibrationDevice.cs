@@ -56,12 +56,12 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
     }
 
     public void SetMotorLevels(float leftLevel, float rightLevel) {
-        if (!HasDevice || ValueCount == 0) {
+        if (!HasDevice || MotorCount == 0) {
             return;
         }
-        values[0] = Rewired.Utils.MathTools.Clamp01(leftLevel);
-        if (ValueCount > 1) {
-            values[1] = Rewired.Utils.MathTools.Clamp01(rightLevel);
+        motorLevels[0] = Rewired.Utils.MathTools.Clamp01(leftLevel);
+        if (MotorCount > 1) {
+            motorLevels[1] = Rewired.Utils.MathTools.Clamp01(rightLevel);
         }
         dirty = true;
     }
@@ -97,29 +97,29 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
     }
 
     public void SetVibration(int motorIndex, float level, bool stopOtherMotors) {
-        if (!HasDevice || motorIndex < 0 || motorIndex >= ValueCount) {
+        if (!HasDevice || motorIndex < 0 || motorIndex >= MotorCount) {
             return;
         }
         if (stopOtherMotors) {
-            System.Array.Clear(values, 0, values.Length);
+            System.Array.Clear(motorLevels, 0, motorLevels.Length);
         }
-        values[motorIndex] = Rewired.Utils.MathTools.Clamp01(level);
+        motorLevels[motorIndex] = Rewired.Utils.MathTools.Clamp01(level);
         dirty = true;
     }
 
     public void StopVibration() {
-        if (!HasDevice || ValueCount == 0) {
+        if (!HasDevice || MotorCount == 0) {
             return;
         }
-        System.Array.Clear(values, 0, values.Length);
+        System.Array.Clear(motorLevels, 0, motorLevels.Length);
         Commit();
     }
 
     public void StopImmediately() {
-        if (!HasDevice || ValueCount == 0) {
+        if (!HasDevice || MotorCount == 0) {
             return;
         }
-        System.Array.Clear(values, 0, values.Length);
+        System.Array.Clear(motorLevels, 0, motorLevels.Length);
 
         lock(lockObject) {
             // This calls base.Commit rather than Commit so the zeroed levels skip the queue and go
@@ -130,25 +130,25 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
     }
 
     private void SendValues(bool queued = true) {
-        if (!HasDevice || ValueCount == 0) {
+        if (!HasDevice || MotorCount == 0) {
             return;
         }
         if (!queued) {
             lock(lockObject) {
                 Activate();
                 // The loop stops at the buffer length, so at most two levels are written.
-                for (int i = 0; i < values.Length; i++) {
+                for (int i = 0; i < motorLevels.Length; i++) {
                     if (i >= dataBuffer.Length) {
                         break;
                     }
-                    dataBuffer.Write((byte)Rewired.Utils.MathTools.Clamp((int)(values[i] * 255f), 0, 255), i);
+                    dataBuffer.Write((byte)Rewired.Utils.MathTools.Clamp((int)(motorLevels[i] * 255f), 0, 255), i);
                 }
                 SendCommand(HidVibrationDevice.DeviceCommand.Transmit);
             }
         }
         else {
-            float leftLevel = ValueCount > 0 ? values[0] : 0f;
-            float rightLevel = ValueCount > 1 ? values[1] : 0f;
+            float leftLevel = MotorCount > 0 ? motorLevels[0] : 0f;
+            float rightLevel = MotorCount > 1 ? motorLevels[1] : 0f;
             // Each level maps to a byte by truncation, e.g. 0.5 * 255 = 127.5 becomes 127, and 1.0
             // becomes 255.
             VibrationPacket packet = new VibrationPacket((byte)Rewired.Utils.MathTools.Clamp((int)(leftLevel * 255f), 0, 255), (byte)Rewired.Utils.MathTools.Clamp((int)(rightLevel * 255f), 0, 255));
@@ -168,13 +168,13 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
     }
 
     private void ResendIfActive() {
-        if (!HasDevice || ValueCount == 0 || Rewired.ReInput.unscaledTime < nextResendTime) {
+        if (!HasDevice || MotorCount == 0 || Rewired.ReInput.unscaledTime < nextResendTime) {
             return;
         }
         bool anyActive = false;
-        for (int i = 0; i < values.Length; i++) {
+        for (int i = 0; i < motorLevels.Length; i++) {
             // Negative or near-zero levels count as off. If every motor is off, nothing is resent.
-            if (values[i] < 0f || Rewired.Utils.MathTools.Approximately(values[i], 0f)) {
+            if (motorLevels[i] < 0f || Rewired.Utils.MathTools.Approximately(motorLevels[i], 0f)) {
                 continue;
             }
             anyActive = true;

@@ -24,11 +24,11 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
         if (index < 0) return;
         // Indexes past the motor count, or calls made while the device flag is false, are ignored
         // without error.
-        if ((index >= ValueCount) || !HasDevice) return;
+        if ((index >= MotorCount) || !HasDevice) return;
         // The other motors are cleared before this one is written, so the new strength survives
         // the clear.
-        if (stopOtherMotors) Array.Clear(values, 0, values.Length);
-        values[index] = MathTools.Clamp01(strength);
+        if (stopOtherMotors) Array.Clear(motorLevels, 0, motorLevels.Length);
+        motorLevels[index] = MathTools.Clamp01(strength);
         // Marks the device as changed; the effect itself is only rebuilt when the commit runs
         // ApplyVibration.
         dirty = true;
@@ -36,16 +36,16 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
 
     public void StopVibration() {
         if (!HasDevice) return;
-        if (ValueCount == 0) return;
+        if (MotorCount == 0) return;
         // Clearing the stored strengths keeps a later commit from restarting the old vibration.
-        Array.Clear(values, 0, values.Length);
+        Array.Clear(motorLevels, 0, motorLevels.Length);
         StopEffect();
         ReleaseEffect();
     }
     
     private void ApplyVibration() {
         if (!HasDevice) return;
-        if (ValueCount == 0) return;
+        if (MotorCount == 0) return;
         // Any running effect is released first, so each commit replaces the effect instead of
         // stacking a new one beside it.
         ReleaseEffect();
@@ -57,7 +57,7 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
         // Only the first motor's strength sizes the effect; other motors' values are stored but
         // never read here. Strength 0.75 becomes 7500 on a 0..10000 scale, and the clamp keeps
         // float rounding inside that range.
-        constantForce.Magnitude = MathTools.Clamp((int)(values[0] * 10000.0f), 0, 10000);
+        constantForce.Magnitude = MathTools.Clamp((int)(motorLevels[0] * 10000.0f), 0, 10000);
         // The payload is pinned so the native call reads it at a fixed address; the handle is
         // freed in the finally block once the effect has been created or has failed.
         var forceHandle = GCHandle.Alloc(constantForce, GCHandleType.Pinned);
@@ -65,7 +65,7 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
         try {
             // Both a nonzero result and a zero effect handle count as failure, and either one goes
             // through the catch that releases any partial effect.
-            if (ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.ConstantUuid1, ref eff, ref auxHandle) != 0 || auxHandle == IntPtr.Zero) 
+            if (ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.ConstantUuid1, ref eff, ref effectHandle) != 0 || effectHandle == IntPtr.Zero) 
             {
                 throw new Exception();
             }
@@ -85,52 +85,52 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
     
     private bool StartEffect(uint iterations, EffectStartFlags flags) {
         if (!HasDevice) return false;
-        if (!HasAuxHandle) return false;
+        if (!HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectStart(auxHandle, iterations, flags) == FFResult.Ok;
+            return ForceFeedbackNative.FFEffectStart(effectHandle, iterations, flags) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool StopEffect() {
-        if (!HasDevice || !HasAuxHandle) return false;
+        if (!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectStop(auxHandle) == FFResult.Ok;
+            return ForceFeedbackNative.FFEffectStop(effectHandle) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool UnloadEffect() {
-        if (!HasDevice || !HasAuxHandle) return false;
+        if (!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectUnload(auxHandle) == FFResult.Ok;
+            return ForceFeedbackNative.FFEffectUnload(effectHandle) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool DownloadEffect() {
-        if (!HasDevice || !HasAuxHandle) return false;
+        if (!HasDevice || !HasEffect) return false;
         try {
-            return ForceFeedbackNative.FFEffectDownload(auxHandle) == FFResult.Ok;
+            return ForceFeedbackNative.FFEffectDownload(effectHandle) == FFResult.Ok;
         }
         catch {}
         return false;
     }
     
     private bool ReleaseEffect() {
-        if (!HasDevice || !HasAuxHandle) return false;
+        if (!HasDevice || !HasEffect) return false;
         // The effect is unloaded before it is released, and the handle is zeroed in the finally
         // block even if the native call throws, so later calls see no effect.
         UnloadEffect();
         try {
-            return ForceFeedbackNative.FFDeviceReleaseEffect(deviceHandle, auxHandle) == FFResult.Ok;
+            return ForceFeedbackNative.FFDeviceReleaseEffect(deviceHandle, effectHandle) == FFResult.Ok;
         }
         catch {}
         finally {
-            auxHandle = IntPtr.Zero;
+            effectHandle = IntPtr.Zero;
         }
         return false;
     }

@@ -312,7 +312,7 @@ internal enum FFEffectTypeFlags : uint
 internal delegate void ElementChangedCallback(JoystickElement joystick, int elementType, int stickIndex, int elementIndex, int value);
 internal interface IPollableDevice : IDisposable
 {
-	int ValueCount { get; }
+	int MotorCount { get; }
 
 	void Update();
 }
