@@ -86,54 +86,55 @@ internal static class NativeConstants {
     /// Each getter calls CFUUIDGetConstantUUIDWithBytes on every access with the default allocator;
     /// the sixteen bytes form the identifier in order.
     /// </summary>
-    public static IntPtr ConstantUuid1 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr ConstantForceEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x60, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
     /// <summary>
-    /// The twelve identifiers differ only in the fourth byte, which counts up from 0x60 to 0x6B.
+    /// The twelve effect type identifiers, in the order of FFEffectTypeFlags, differ only in the
+    /// fourth byte, which counts up from 0x60 to 0x6B.
     /// </summary>
-    public static IntPtr ConstantUuid2 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr RampForceEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x61, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid3 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr SquareEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x62, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid4 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr SineEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x63, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid5 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr TriangleEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x64, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid6 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr SawtoothUpEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x65, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid7 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr SawtoothDownEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x66, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid8 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr SpringEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x67, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid9 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr DamperEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x68, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid10 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr InertiaEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x69, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid11 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr FrictionEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x6A, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }
-    public static IntPtr ConstantUuid12 { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
+    public static IntPtr CustomForceEffectUuid { get { return CoreFoundationUuid.CFUUIDGetConstantUUIDWithBytes(
         IntPtr.Zero, (byte)0xE5, (byte)0x59, (byte)0xC4, (byte)0x6B, (byte)0xC5, (byte)0xCD, (byte)0x11,
         (byte)0xD6, (byte)0x8A, (byte)0x1C, (byte)0x00, (byte)0x03, (byte)0x93, (byte)0x53, (byte)0xBD,
         (byte)0x00); } }

@@ -65,7 +65,7 @@ internal class RumbleDevice : FFDeviceBase, IForceFeedbackDevice {
         try {
             // Both a nonzero result and a zero effect handle count as failure, and either one goes
             // through the catch that releases any partial effect.
-            if (ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.ConstantUuid1, ref eff, ref effectHandle) != 0 || effectHandle == IntPtr.Zero) 
+            if (ForceFeedbackNative.FFDeviceCreateEffect(deviceHandle, NativeConstants.ConstantForceEffectUuid, ref eff, ref effectHandle) != 0 || effectHandle == IntPtr.Zero) 
             {
                 throw new Exception();
             }
