@@ -122,7 +122,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
     private void OpenManager() {
         if(!_isOpen)
         {
-            _ioManagerRef = HidNativeApi.IOHIDManagerCreate(CoreFoundationApi.kCFAllocatorDefault, 0u);
+            _ioManagerRef = HidNativeApi.IOHIDManagerCreate(CoreFoundationApi.kCFAllocatorDefault, HidNativeApi.NoOptions);
             nint outMatchingDictArrayRef = CoreFoundationApi.CFArrayCreateMutable(CoreFoundationApi.kCFAllocatorDefault, (CFIndex)0, CoreFoundationApi.kCFTypeArrayCallBacks);
             if(outMatchingDictArrayRef == IntPtr.Zero)
             {
@@ -196,7 +196,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
             // callbacks fire only while that run loop runs. CloseManager releases this retain.
             _runloopRef = CoreFoundationApi.CFRetain(CoreFoundationApi.CFRunLoopGetCurrent());
             HidNativeApi.IOHIDManagerScheduleWithRunLoop(_ioManagerRef, _runloopRef, CoreFoundationApi.kCFRunLoopDefaultMode);
-            HidNativeApi.IOHIDManagerOpen(_ioManagerRef, 0u);
+            HidNativeApi.IOHIDManagerOpen(_ioManagerRef, HidNativeApi.NoOptions);
             _isOpen = true;
         }
     }
@@ -206,7 +206,7 @@ internal sealed class HidDeviceMonitor : IDisposable {
 
         // Order matters: close the manager, clear both callbacks, unschedule from the run loop
         // that was retained, then release it and the manager.
-        HidNativeApi.IOHIDManagerClose(_ioManagerRef, 0u);
+        HidNativeApi.IOHIDManagerClose(_ioManagerRef, HidNativeApi.NoOptions);
         HidNativeApi.IOHIDManagerRegisterDeviceMatchingCallback(_ioManagerRef, IntPtr.Zero, IntPtr.Zero);
         HidNativeApi.IOHIDManagerRegisterDeviceRemovalCallback(_ioManagerRef, IntPtr.Zero, IntPtr.Zero);
         HidNativeApi.IOHIDManagerUnscheduleFromRunLoop(_ioManagerRef, _runloopRef, CoreFoundationApi.kCFRunLoopDefaultMode);

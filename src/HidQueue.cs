@@ -35,7 +35,7 @@ internal sealed class HidQueue : IDisposable {
 			if (hidDeviceRef == IntPtr.Zero) throw new ArgumentNullException("hidDeviceRef");
 
 			// Create queue
-			queue = HidNativeApi.IOHIDQueueCreate(CoreFoundationApi.kCFAllocatorDefault, hidDeviceRef, (CFIndex)(int)size, 0);
+			queue = HidNativeApi.IOHIDQueueCreate(CoreFoundationApi.kCFAllocatorDefault, hidDeviceRef, (CFIndex)(int)size, HidNativeApi.NoOptions);
 			if (queue != IntPtr.Zero) {
 
 				// Attach the queue to the device

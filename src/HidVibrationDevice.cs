@@ -38,7 +38,7 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
     public unsafe HidVibrationDevice(System.IntPtr deviceRef, DeviceCapabilities capabilities) : base(deviceRef, capabilities) {
         try {
             lockObject = new object();
-            dataBuffer = new Rewired.Utils.Classes.Data.NativeBuffer(2);
+            dataBuffer = new Rewired.Utils.Classes.Data.NativeBuffer(DataBufferSize);
             controlBlockBuffer = new Rewired.Utils.Classes.Data.NativeBuffer(System.Runtime.InteropServices.Marshal.SizeOf(typeof(IoControlBlock)));
             IoControlBlock* controlBlock = (IoControlBlock*)(void*)controlBlockBuffer.Pointer;
             controlBlock->DwSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(IoControlBlock));
@@ -46,10 +46,9 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
             // holds. Only CbInBuffer and DwCommand change per command.
             controlBlock->LpvInBuffer = dataBuffer;
             Activate();
-            nextActivateTime = Rewired.ReInput.realTime + 5.0;
-            // The arguments match QueueWorkerCount, QueueRate, QueueSleepTime and QueueAutoStart.
-            // ProcessPacket runs on that worker, which is why it takes lockObject.
-            messageQueue = new Rewired.Utils.Classes.Utility.ThreadedMessageQueue<HidVibrationDevice.VibrationPacket>(1, QueueRate, 0, false, new System.Action<HidVibrationDevice.VibrationPacket>(ProcessPacket));
+            nextActivateTime = Rewired.ReInput.realTime + ActivateInterval;
+            // ProcessPacket runs on the queue's worker, which is why it takes lockObject.
+            messageQueue = new Rewired.Utils.Classes.Utility.ThreadedMessageQueue<HidVibrationDevice.VibrationPacket>(QueueWorkerCount, QueueRate, QueueSleepTime, QueueAutoStart, new System.Action<HidVibrationDevice.VibrationPacket>(ProcessPacket));
         } catch (System.Exception) {
             throw;
         }
@@ -155,7 +154,7 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
             messageQueue.Enqueue(packet);
         }
         // Every send, queued or not, pushes the next resend 1.5 s later.
-        nextResendTime = Rewired.ReInput.unscaledTime + 1.5;
+        nextResendTime = Rewired.ReInput.unscaledTime + ResendInterval;
     }
 
     private void Activate() {
@@ -191,19 +190,19 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
     private uint GetInputSize(HidVibrationDevice.DeviceCommand command) {
         switch (command) {
             case HidVibrationDevice.DeviceCommand.Activate: {
-                return 1U;
+                return ActivateInputSize;
             }
 
             case HidVibrationDevice.DeviceCommand.Transmit: {
-                return 2U;
+                return TransmitInputSize;
             }
 
             case HidVibrationDevice.DeviceCommand.Stage: {
-                return 1U;
+                return StageInputSize;
             }
 
             case HidVibrationDevice.DeviceCommand.Stop: {
-                return 0U;
+                return StopInputSize;
             }
         }
         // This is thrown outside the try below, so an unknown command reaches the caller.
@@ -217,7 +216,7 @@ internal class HidVibrationDevice : FFDeviceBase, IForceFeedbackDevice {
             // resends use unscaledTime.
             if (now >= nextActivateTime) {
                 Activate();
-                nextActivateTime = now + 5.0;
+                nextActivateTime = now + ActivateInterval;
             }
             dataBuffer[0] = packet.LeftMotor;
             dataBuffer[1] = packet.RightMotor;

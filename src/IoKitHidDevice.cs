@@ -134,14 +134,14 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     get {
       int v = (int)CollectionTools.GetDictionaryValueSafe<long>(this.properties, "MaxInputReportSize");
       // A missing or non-positive property falls back to 512 bytes.
-      if(v <= 0) v = 512;
+      if(v <= 0) v = DefaultInputReportSize;
       return v;
     }
   }
   public int OutputReportSize {
     get {
       int v = (int)CollectionTools.GetDictionaryValueSafe<long>(this.properties, "MaxOutputReportSize");
-      if(v <= 0) v = 512;
+      if(v <= 0) v = DefaultOutputReportSize;
       return v;
     }
   }
@@ -539,7 +539,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
     CoreFoundationApi.CFRelease(elementsRef);
   }
   private bool Open() {
-    return this.Open(0);
+    return this.Open(HidNativeApi.NoOptions);
   }
   /// <summary>
   /// Opening is idempotent; isOpen is set only when IOKit returns success.
@@ -562,7 +562,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
       // The type check stops IOHIDDeviceClose from being called on a reference that is no longer
       // an HID device.
       if((int)HidNativeApi.IOHIDDeviceGetTypeID() == (int)CoreFoundationApi.CFGetTypeID(this.deviceRef)) {
-        HidNativeApi.IOHIDDeviceClose(this.deviceRef, 0);
+        HidNativeApi.IOHIDDeviceClose(this.deviceRef, HidNativeApi.NoOptions);
       }
     } catch {}
     this.isOpen = false;

@@ -249,9 +249,9 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
         uint iterator = 0u;
         List<IoKitHidDevice> devices = new List<IoKitHidDevice>();
         try {
-            // The first argument 0 selects the default port. An iterator of 0 means no services
+            // MasterPortDefault selects the default port. An iterator of 0 means no services
             // matched, and nothing is released then.
-            IOKitNative.IOServiceGetMatchingServices(0u, matchingDictionary, out iterator);
+            IOKitNative.IOServiceGetMatchingServices(HidConstants.MasterPortDefault, matchingDictionary, out iterator);
             if (iterator == 0u) {
                 return new List<IoKitHidDevice>();
             }
