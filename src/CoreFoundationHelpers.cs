@@ -158,8 +158,7 @@ internal static class CoreFoundationHelpers
                         throw new Exception("Dictionary key \"" + cfKey.Value + "\" not found!");
                     }
                 }
-                uint result = CoreFoundationApi.CFNumberGetUInt32Value(value);
-                return result;
+                return CoreFoundationApi.CFNumberGetUInt32Value(value);
             }
         }
         throw new ArgumentNullException();
@@ -211,8 +210,7 @@ internal static class CoreFoundationHelpers
                         throw new Exception("Dictionary key \"" + cfKey.Value + "\" not found!");
                     }
                 }
-                bool result = CoreFoundationApi.CFBooleanGetValue(value);
-                return result;
+                return CoreFoundationApi.CFBooleanGetValue(value);
             }
         }
         throw new ArgumentNullException();
@@ -234,8 +232,7 @@ internal static class CoreFoundationHelpers
                             throw new Exception("Dictionary key \"" + cfKey.Value + "\" not found!");
                         }
                     }
-                    string result = CFString.ToManagedString(value);
-                    return result;
+                    return CFString.ToManagedString(value);
                 }
             }
         }
@@ -250,7 +247,7 @@ internal static class CoreFoundationHelpers
             {
                 IntPtr value = CoreFoundationApi.CFDictionaryGetValue(cfDictionary, (IntPtr)cfKey);
                 // With throwIfNotFound false, a missing key returns IntPtr.Zero.
-                if (!(value != IntPtr.Zero) && throwIfNotFound)
+                if (value == IntPtr.Zero && throwIfNotFound)
                 {
                     throw new Exception("Dictionary key \"" + cfKey.Value + "\" not found!");
                 }
@@ -270,8 +267,7 @@ internal static class CoreFoundationHelpers
             // pointer.
             if ((int)CoreFoundationApi.CFGetTypeID(cfNumber) == (int)CoreFoundationApi.CFNumberGetTypeID())
             {
-                uint result = CoreFoundationApi.CFNumberGetUInt32Value(cfNumber);
-                return result;
+                return CoreFoundationApi.CFNumberGetUInt32Value(cfNumber);
             }
         }
         return 0;
@@ -285,8 +281,7 @@ internal static class CoreFoundationHelpers
         {
             return 0;
         }
-        long result = CoreFoundationApi.CFNumberGetInt64Value(cfNumber);
-        return result;
+        return CoreFoundationApi.CFNumberGetInt64Value(cfNumber);
     }
 
     public static bool ReadBooleanValue(IntPtr cfBoolean)
@@ -296,8 +291,7 @@ internal static class CoreFoundationHelpers
         {
             return false;
         }
-        bool result = CoreFoundationApi.CFBooleanGetValue(cfBoolean);
-        return result;
+        return CoreFoundationApi.CFBooleanGetValue(cfBoolean);
     }
 
     public static string ReadStringValue(IntPtr cfString)
@@ -307,8 +301,7 @@ internal static class CoreFoundationHelpers
         {
             return String.Empty;
         }
-        string result = CFString.ToManagedString(cfString);
-        return result;
+        return CFString.ToManagedString(cfString);
     }
 
     public static IntPtr[] ToPointerArray(IntPtr cfArray)

@@ -340,7 +340,7 @@ sealed class ElementIdentifierTool : IElementIdentifierTool {
             // Devices are matched by reference. Events for a device that is not in the loaded list
             // are dropped.
             for (int i = 0; i < this.joysticks.Count; i++) {
-                if ((object)this.joysticks[i].Device == element) this.joysticks[i].SetElementValue((ElementKind)kind, stickIndex, index, value);
+                if (this.joysticks[i].Device == element) this.joysticks[i].SetElementValue((ElementKind)kind, stickIndex, index, value);
             }
         }
     }

@@ -173,12 +173,10 @@ internal sealed class HidDeviceMonitor : IDisposable {
                         CoreFoundationApi.CFArrayAppendValue(outMatchingDictArrayRef, dict);
                         CoreFoundationApi.CFRelease(dict);
                     }
-                    GC.KeepAlive(dict);
                 }
             }
 
             HidNativeApi.IOHIDManagerSetDeviceMatchingMultiple(_ioManagerRef, outMatchingDictArrayRef);
-            GC.KeepAlive(outMatchingDictArrayRef);
             // Releases the reference from CFArrayCreateMutable once the matching set has been
             // handed to the manager.
             CoreFoundationApi.CFRelease(outMatchingDictArrayRef);
@@ -278,10 +276,6 @@ internal sealed class HidDeviceMonitor : IDisposable {
 
         p.Free();
         u.Free();
-        GC.KeepAlive(pPtr);
-        GC.KeepAlive(uPtr);
-        pPtr = IntPtr.Zero;
-        uPtr = IntPtr.Zero;
         return outDictRef;
     }
 }

@@ -274,8 +274,7 @@ internal sealed class IoKitHidDevice : IDisposable, IHidDevice {
   }
   public string Product {
     get {
-      var v = CollectionTools.GetDictionaryValueSafe<string>(this.properties, "Product");
-      return StringTools.SanitizeDeviceString(v);
+      return StringTools.SanitizeDeviceString(CollectionTools.GetDictionaryValueSafe<string>(this.properties, "Product"));
     }
   }
   public string Manufacturer {

@@ -394,7 +394,7 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
             return -1;
         }
         for (int i = 0; i < joystickCount; i++) {
-            if ((object)joysticks[i] == (object)element) {
+            if (joysticks[i] == element) {
                 return i;
             }
         }

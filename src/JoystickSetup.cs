@@ -347,7 +347,7 @@ internal class JoystickSetup : PlatformInputManager {
 				for(i = 0; i < this.joystickCount; i++) {
 					// Matches by reference to the device object that produced the event. Events
 					// for a device not in the list are dropped.
-					if((object)this.joysticks[i].rawJoystick != (object)pendingEvent.joystick) continue;
+					if(this.joysticks[i].rawJoystick != pendingEvent.joystick) continue;
 
 					// The element index is used by extra axes, hats and buttons.
 					this.joysticks[i].SetElementValue((ElementType)pendingEvent.ElementType, pendingEvent.StickIndex, pendingEvent.ElementIndex, pendingEvent.Value, pendingEvent.Timestamp);
@@ -859,7 +859,7 @@ internal class JoystickSetup : PlatformInputManager {
 			this.wakeSystem = wakeSystemDelegate;
 
 			// Save info
-			this.stickCount = joystick.DeviceType == JoystickDeviceType.Hid ? ((object)joystick as FallbackJoystickFactory).StickCount : 0;
+			this.stickCount = joystick.DeviceType == JoystickDeviceType.Hid ? ((FallbackJoystickFactory)joystick).StickCount : 0;
 			// axisCount and buttonCount start as the raw device counts. LoadHardwareMap then
 			// replaces them with the map's counts, so the hardware* copies below must be taken
 			// before that call to keep the raw values.
@@ -892,7 +892,7 @@ internal class JoystickSetup : PlatformInputManager {
 					int i;
 
 					for(i = 0; i < this.stickCount; i++) {
-						this.sticks[i] = new StickState(((object)joystick as FallbackJoystickFactory).GetStick(i));
+						this.sticks[i] = new StickState(((FallbackJoystickFactory)joystick).GetStick(i));
 					}
 
 					this.hardwareAxisValues = new float[0];

@@ -157,7 +157,7 @@ internal sealed class HidUsageNames {
     public String GetUsageName(uint usagePage, uint usage) {
         for (var i = 0; i < usagePages.Length; i++) {
             if (usagePages[i].UsagePageId != usagePage) continue;
-            return usagePages[i].UsageNames.TryGetValue(usage, out string txt) ? usagePages[i].UsageNames[usage] : usage.ToString();
+            return usagePages[i].UsageNames.TryGetValue(usage, out string txt) ? txt : usage.ToString();
         }
         return "Unknown usage: 0x" + usage.ToString("x");
     }
