@@ -6,7 +6,7 @@ internal static class HidNativeApi {
     public const uint NoOptions = 0u;
     /// <summary>
     /// This is the key of a device property used to stash a pointer-sized value on the device
-    /// itself. It is set by SetDeviceCookieProperty and read by ReadDevicePropertyValue.
+    /// itself. It is set by SetDeviceQueueRef and read by GetDeviceQueueRef.
     /// </summary>
     public const string QueueRefKey = "DeviceQueueRef";
     private const string IOKitLibraryPath = "/System/Library/Frameworks/IOKit.framework/IOKit";
@@ -659,22 +659,22 @@ internal static class HidNativeApi {
         IOHIDDeviceSetProperty(device, key, number);
         CoreFoundationApi.CFRelease(number);
     }
-    public static void SetDeviceCookieProperty(System.IntPtr device, System.IntPtr cookie)
+    public static void SetDeviceQueueRef(System.IntPtr device, System.IntPtr queueRef)
     {
-        // Writes and reads of this cookie must choose the same width. Both branches key off
+        // Writes and reads of this value must choose the same width. Both branches key off
         // HidDeviceMonitor.Is64Bit, so a process always reads back the width it wrote.
         CFString key = new CFString(QueueRefKey);
         if (HidDeviceMonitor.Is64Bit) {
             // On a 64-bit process the full pointer width fits in a signed 64-bit CF number, so the
-            // value is stored with no truncation and ReadDevicePropertyValue can rebuild the same
+            // value is stored with no truncation and GetDeviceQueueRef can rebuild the same
             // IntPtr.
-            SetDeviceLongProperty(device, key.Handle, ((System.Int64)cookie));
+            SetDeviceLongProperty(device, key.Handle, ((System.Int64)queueRef));
         }
         else {
             // On a 32-bit process the pointer is narrowed to Int32 and then reinterpreted as
             // UInt32, which keeps the bit pattern. For example, 0x80001000 becomes Int32
             // -2147479552 and then UInt32 2147487744, the same 32 bits.
-            SetDeviceUIntProperty(device, key.Handle, ((System.UInt32)((System.Int32)cookie)));
+            SetDeviceUIntProperty(device, key.Handle, ((System.UInt32)((System.Int32)queueRef)));
         }
         // The CFString wrapper is only referenced through its raw Handle, which the runtime does
         // not track as a use, so KeepAlive holds the wrapper (and its native string) until after
@@ -698,11 +698,11 @@ internal static class HidNativeApi {
         return new ElementRef(GetElementCookieAsPointer(element));
     }
     /// <summary>
-    /// Reads back the value that SetDeviceCookieProperty stored under QueueRefKey. A missing
+    /// Reads back the value that SetDeviceQueueRef stored under QueueRefKey. A missing
     /// property, a non-number property or a null/non-device handle leaves the value at 0, so the
     /// result is IntPtr.Zero. The Try result is not checked.
     /// </summary>
-    public static System.IntPtr ReadDevicePropertyValue(System.IntPtr device)
+    public static System.IntPtr GetDeviceQueueRef(System.IntPtr device)
     {
         System.Int64 value = 0;
         CFString key = new CFString(QueueRefKey);
@@ -717,7 +717,7 @@ internal static class HidNativeApi {
             value = (System.Int32)value32;
         }
         // Keeps the key wrapper alive across the native reads for the same reason as in
-        // SetDeviceCookieProperty.
+        // SetDeviceQueueRef.
         System.GC.KeepAlive(key);
         key.Dispose();
         return new System.IntPtr(value);

@@ -39,7 +39,7 @@ internal sealed class HidQueue : IDisposable {
 			if (queue != IntPtr.Zero) {
 
 				// Attach the queue to the device
-				HidNativeApi.SetDeviceCookieProperty(hidDeviceRef, queue);
+				HidNativeApi.SetDeviceQueueRef(hidDeviceRef, queue);
 			}
 
 		} catch {
