@@ -466,10 +466,10 @@ public override bool HasForceFeedback
 // SetVibration and StopVibration do nothing.
 get { return forceFeedbackDevice is IForceFeedbackDevice; }
 }
-public override void SetVibration(int motorIndex, float motorLevel, bool forceFeedbackMechanism)
+public override void SetVibration(int motorIndex, float motorLevel, bool stopOtherMotors)
 {
 if(!HasForceFeedback) return;
-(forceFeedbackDevice as IForceFeedbackDevice).SetVibration(motorIndex, motorLevel, forceFeedbackMechanism);
+(forceFeedbackDevice as IForceFeedbackDevice).SetVibration(motorIndex, motorLevel, stopOtherMotors);
 }
 public override void StopVibration()
 {

@@ -20,7 +20,7 @@ internal sealed class HidQueue : IDisposable {
 	/// <summary>
 	/// Kept in a field so the delegate stays alive while native code holds its function pointer.
 	/// </summary>
-	private ValueAvailableCallback simpleAction = null;
+	private ValueAvailableCallback valueAvailableCallback = null;
 	private bool disposed;
 
 	/// <summary>
@@ -98,12 +98,12 @@ internal sealed class HidQueue : IDisposable {
 			return;
 		}
 
-		if(simpleAction == null) simpleAction = new ValueAvailableCallback(ValueCallback);
+		if(valueAvailableCallback == null) valueAvailableCallback = new ValueAvailableCallback(ValueCallback);
 
 		try {
 
 			// Register callback
-			HidNativeApi.IOHIDQueueRegisterValueAvailableCallback(queue, Marshal.GetFunctionPointerForDelegate(simpleAction), new IntPtr((int)instanceId));
+			HidNativeApi.IOHIDQueueRegisterValueAvailableCallback(queue, Marshal.GetFunctionPointerForDelegate(valueAvailableCallback), new IntPtr((int)instanceId));
 
 			// Schedule with the runloop
 			HidNativeApi.IOHIDQueueScheduleWithRunLoop(queue, this.cfRunLoop, CoreFoundationApi.kCFRunLoopDefaultMode);

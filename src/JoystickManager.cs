@@ -290,8 +290,8 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
         }
 
         try {
-            // Location and vendor/product checks apply only to DeviceKind 0.
-            if (device.DeviceKind == 0) {
+            // Location and vendor/product checks apply only to devices of unknown kind.
+            if (device.DeviceKind == ControllerKind.Unknown) {
                 if (requireLocation && device.LocationId == 0L) {
                     return;
                 }
@@ -371,9 +371,9 @@ internal sealed partial class JoystickManager : IDisposable, IJoystickElementLis
             }
         } catch {
         }
-        // A device left in a non-zero mode, such as Listener from a failed driver attempt, is put
-        // back in Reader mode before the fallback factory uses it.
-        if (device.Mode != 0) {
+        // A device left in another mode, such as Listener from a failed driver attempt, is put back in
+        // Reader mode before the fallback factory uses it.
+        if (device.Mode != IoKitHidDevice.OperationMode.Reader) {
             device.Mode = IoKitHidDevice.OperationMode.Reader;
         }
         return FallbackJoystickFactory.Create(device);
