@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-internal sealed partial class JoystickManager : IDisposable, IJoystickElementListener {
+internal sealed class JoystickManager : IDisposable, IJoystickElementListener {
     private HidDevice[] joysticks;
     private int joystickCount;
     private readonly bool useCustomDrivers;
